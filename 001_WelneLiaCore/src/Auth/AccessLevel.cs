@@ -1,0 +1,11 @@
+namespace WelneLia.Core.Auth;
+
+/// <summary>
+/// Ordinal order matters if values are compared or stored as numbers.
+/// </summary>
+public enum AccessLevel
+{
+    None,
+    MathGameSubscriber,
+    Platinum,
+}
