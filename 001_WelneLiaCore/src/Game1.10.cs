@@ -378,7 +378,7 @@ namespace WelneLia.Core
             // Empty during AI turns or before the vocab popup is first drawn, so there is no focus
             // target.
             if (_vocabOptionButtons.Count == 0) return null;
-            var r = _vocabOptionButtons[0].Button.Bounds;
+            var r = _vocabOptionButtons[0].Btn.Bounds;
             foreach (var (ob, _) in _vocabOptionButtons) r = Rectangle.Union(r, ob.Bounds);
             return r;
         }

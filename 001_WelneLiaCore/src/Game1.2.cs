@@ -382,7 +382,7 @@ public partial class Game1 : Game
             // per token received.
             _pendingPushToken = null;
             PlatformBridge.Log("registering push token now that auth is ready");
-            _ = Task.Run(async () => await Auth.SupabaseAuth.RegisterPushDeviceAsync(_pt.token, _pt.platform));
+            _ = Task.Run(async () => await FriendsManager.RegisterPushTokenAsync(_pt.token, _pt.platform));
         }
 
         // The push join waits until no invite popup is showing.
@@ -400,8 +400,7 @@ public partial class Game1 : Game
 
         var pollStage = _stage;
         // Invite polling runs only on menu screens while signed in and no popup is open.
-        if ((pollStage == GameStage.BoardSelect || pollStage == GameStage.ShopSelect || pollStage == GameStage.Home
-            || pollStage == GameStage.Profile || pollStage == GameStage.Leaderboard) && Auth.SupabaseAuth.IsAuthenticated
+        if ((pollStage == GameStage.BoardSelect || pollStage == GameStage.ShipSelect) && Auth.SupabaseAuth.IsAuthenticated
             && !_invitePopupVisible)
         {
             _invitePollTimer -= dt;
@@ -411,9 +410,10 @@ public partial class Game1 : Game
                 _invitePollTimer = 5f;
                 _ = Task.Run(async () =>
                 {
-                    var (ok, error, pending) = await Auth.SupabaseAuth.GetPendingInvitesAsync();
-                    if (ok && pending != null && pending.Count > 0)
+                    var pending = await FriendsManager.GetPendingInvitesAsync();
+                    if (pending.Length > 0)
                     {
+                        _pendingInvite = pending[0];
                         _invitePopupVisible = true;
                     }
                 });
@@ -579,7 +579,7 @@ public partial class Game1 : Game
 
                 case TurnState.AwaitingRoll:
                     if (_turns.ActivePlayer.IsAi)
-                        AudioManager.PlaySfx(Sfx.AlienThink1 + Random.Shared.Next(3));
+                        AudioManager.PlaySfx(Sfx.AlienTalk1 + Random.Shared.Next(3));
                     break;
             }
         }

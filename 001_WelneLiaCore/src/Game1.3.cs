@@ -4,13 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using WelneLia.Core.Audio;
 using WelneLia.Core.Auth;
-using WelneLia.Core.Data;
-using WelneLia.Core.Game;
 using WelneLia.Core.Gameplay;
-using WelneLia.Core.Input;
-using WelneLia.Core.Leaderboard;
-using WelneLia.Core.Platform;
 using WelneLia.Core.Rendering;
+using WelneLia.Core.Tutorial;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -109,9 +105,9 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             if (_tutorial.IsActive)
             {
                 var pt = ScreenToVirtual(rawPos);
-                // The welcome step is handled before OnTap, and only its yes and no buttons act.
+                // The offer step is handled before OnTap, and only its yes and no buttons act.
                 // Every other tap is dropped so no stage button can fire behind the prompt.
-                if (_tutorial.Current.Id == TutorialStepId.Welcome)
+                if (_tutorial.Current.Id == TutorialStepId.Offer)
                 {
                     if (_tutorialYesButton?.Contains(pt) == true)
                     {
@@ -124,7 +120,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
                         _tutorial.Skip();
                     }
                     _previousPointerDown = isDown;
-                    return; // swallow all other taps while the welcome prompt is up
+                    return; // swallow all other taps while the offer prompt is up
                 }
                 // The verdict is taken before the invite popup check. If the popup then swallows
                 // the tap, a PassThroughAndAdvance verdict is thrown away and the tutorial does
@@ -744,7 +740,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             if (WelneLia.Core.Multiplayer.MultiplayerManager.ActiveSession != null)
                 WelneLia.Core.Multiplayer.MultiplayerManager.ActiveSession.CurrentActiveSlot = poll.ActiveSlot;
 
-            if (_turns != null && _turns.State == TurnState.WaitingForOpponent)
+            if (_turns != null && _turns.State == TurnState.AwaitingRoll)
             {
                 // If the remote state now shows it's our turn, unblock.
                 if (Multiplayer.MultiplayerManager.ActiveSession is { } s

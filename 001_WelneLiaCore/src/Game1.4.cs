@@ -4,10 +4,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using WelneLia.Core;
-using WelneLia.Core.Input;
 using WelneLia.Core.Rendering;
 using WelneLia.Core.Gameplay;
-using WelneLia.Core.Miniboss;
 using WelneLia.Core.Auth;
 using WelneLia.Core.Audio;
 

@@ -199,7 +199,7 @@ namespace WelneLia.Core
                 // Pill-style price badge with coin icon.
                 Rectangle pricePill = new Rectangle(card.Center.X - 28, card.Bottom - 24, 56, 18);
                 DrawRoundedPanel(pricePill, new Color(20, 18, 40), new Color(255, 200, 60), 3, 1);
-                _spriteBatch.Draw(_cybeVelIcon, new Rectangle(pricePill.X + 3, pricePill.Y + 1, 14, 14), Color.White);
+                _spriteBatch.Draw(_lasCoinIcon, new Rectangle(pricePill.X + 3, pricePill.Y + 1, 14, 14), Color.White);
                 Vector2 priceSize = _font.MeasureString(priceLabel);
                 DrawShadowedString(_font, priceLabel,
                     new Vector2(pricePill.X + 20, pricePill.Y + 1), new Color(255, 220, 100), 0.8f);
@@ -287,7 +287,7 @@ namespace WelneLia.Core
             if (_downloadAppleButton?.Contains(virtualPoint) == true)
             {
                 AudioManager.PlaySfx(Sfx.ButtonClick);
-                SupabaseAuth.OpenExternally(WindowsDownloadUrl);
+                SupabaseAuth.OpenExternally(AppleStoreUrl);
                 _showDownloadAppPopup = false;
             }
             else if (_downloadAndroidButton?.Contains(virtualPoint) == true)
@@ -362,7 +362,7 @@ namespace WelneLia.Core
             if (_viewToggleButton?.Contains(virtualPoint) == true)
             {
                 AudioManager.PlaySfx(Sfx.ButtonClick);
-                _viewMode = _viewMode == ViewMode.Grid ? ViewMode.Map : ViewMode.Grid;
+                _viewMode = _viewMode == ViewMode.Overview ? ViewMode.Cinematic : ViewMode.Overview;
                 return true;
             }
 
@@ -402,7 +402,7 @@ namespace WelneLia.Core
                 return true;
             }
 
-            if (_turns.State == TurnState.Idle && _turns.CanRoll)
+            if (_turns.State == TurnState.AwaitingRoll && _turns.CanRoll)
             {
                 if (_rollButton?.Contains(virtualPoint) == true)
                 {

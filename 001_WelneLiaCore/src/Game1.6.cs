@@ -31,27 +31,27 @@ public partial class Game1 : Game
                 GameStage.BoardSelect,
                 () => null,
                 () => "I'm Bolt, Nexa's little brother and your co-pilot. Let's learn how to race! Tap to start.",
-                autoAdvance: true),
+                TapAnywhere: true),
 
             // Select Kestrel board
             new TutorialStep(
                 TutorialStepId.PickSystem,
                 GameStage.BoardSelect,
-                () => _boardSelectButtons.Count > 0 ? ToScreen(_boardSelectButtons[0].Item1) : null,
+                () => _boardSelectButtons.Count > 0 ? BoundsOf(_boardSelectButtons[0].Item1) : null,
                 () => "Every system is a space race! Tap the Kestrel System for your first race."),
 
             // Single Player Mode
             new TutorialStep(
                 TutorialStepId.SinglePlayer,
                 GameStage.ModeSelect,
-                () => ToScreen(_modeSelectSingleButton),
+                () => BoundsOf(_modeSelectSingleButton),
                 () => "Tap Single Player to race against Ezi and the gang."),
 
             // Select 1 Rival
             new TutorialStep(
                 TutorialStepId.OneRival,
                 GameStage.OpponentSelect,
-                () => _opponentCountButtons.Count > 0 ? ToScreen(_opponentCountButtons[0]) : null,
+                () => _opponentCountButtons.Count > 0 ? BoundsOf(_opponentCountButtons[0]) : null,
                 () => "Pick ONE rival for your first race. Tap the first card!"),
 
             // View the race board - highlights the finish tile as seen through the current camera.
@@ -62,7 +62,7 @@ public partial class Game1 : Game
                 {
                     // Returning null leaves the step with no highlight, either before the race
                     // screen is up or when the board has no tiles to index.
-                    if (!IsRaceScreenActive() || _board.Tiles.Count == 0)
+                    if (!IsInPlay() || _board.Tiles.Count == 0)
                         return null;
                     // The highlight box has to follow whichever camera Draw is currently using, or
                     // it would point at the wrong spot on screen.
@@ -76,21 +76,21 @@ public partial class Game1 : Game
                     return new Rectangle((int)runner.X - 55, (int)runner.Y - 55, 110, 110);
                 },
                 () => "This is the race track! Fly from Start to the Finish Line portal to win. Tap to continue.",
-                autoAdvance: true),
+                TapAnywhere: true),
 
             new TutorialStep(
                 TutorialStepId.ViewToggle,
                 GameStage.Playing,
-                () => ToScreen(_viewToggleButton),
+                () => BoundsOf(_viewToggleButton),
                 () => "Tap View to ride inside your ship - it looks awesome! Tap it again any time to see the whole system."),
 
             // Roll/Dice
             new TutorialStep(
                 TutorialStepId.Roll,
                 GameStage.Playing,
-                () => ToScreen(() => null),
-                () => RaceScreenText("Get ready, racer..."),
-                autoAdvance: false),
+                () => ResolveFocusTarget(() => null),
+                () => ResolveHint("Get ready, racer..."),
+                TapAnywhere: false),
 
             // Watch player move
             new TutorialStep(
@@ -98,8 +98,8 @@ public partial class Game1 : Game
                 GameStage.Playing,
                 () => null,
                 () => "Zoom! Every planet you pass uses 1 fuel.",
-                completion: () => IsRaceScreenActive() && _turns.State != TurnState.ShowingQuestion && _turns.State != TurnState.AwaitingRoll,
-                autoAdvance: false),
+                AutoAdvance: () => IsInPlay() && _turns.State != TurnState.ShowingQuestion && _turns.State != TurnState.AwaitingRoll,
+                TapAnywhere: false),
 
             // Fuel explanation
             new TutorialStep(
@@ -107,25 +107,25 @@ public partial class Game1 : Game
                 GameStage.Playing,
                 () => _playerFuelBarRect,
                 () => "This is your fuel tank. Run out and you drift back to Start! Tap to continue.",
-                autoAdvance: true),
+                TapAnywhere: true),
 
             // Question
             new TutorialStep(
                 TutorialStepId.Question,
                 GameStage.Playing,
-                () => ToScreen(() => _turns.State == TurnState.ShowingQuestion ? _keypadPanelRect : null),
-                () => RaceScreenText(IsRaceScreenActive() && _turns.State == TurnState.ShowingQuestion
+                () => ResolveFocusTarget(() => _turns.State == TurnState.ShowingQuestion ? _keypadPanelRect : null),
+                () => ResolveHint(IsInPlay() && _turns.State == TurnState.ShowingQuestion
                     ? _turns.LastAnswerWasHuman && !_turns.LastAnswerWasCorrect
                         ? "Oops, not quite! Try again, racer - you've got this!"
                         : "Answer the maths question to refuel! Type the answer and tap OK."
                     : "Here comes a question..."),
                 // Completes the moment a human answer is judged right, while the feedback popup
                 // is showing, so the tutorial moves on to the next step ("Dollars").
-                completion: () => IsRaceScreenActive()
+                AutoAdvance: () => IsInPlay()
                     && _turns.State == TurnState.ShowingFeedback
                     && _turns.LastAnswerWasHuman
                     && _turns.LastAnswerWasCorrect,
-                autoAdvance: false,
+                TapAnywhere: false,
                 false),
 
             // Dollars earned - highlight coin slot
@@ -134,15 +134,15 @@ public partial class Game1 : Game
                 GameStage.Playing,
                 () => _coinSlotRect,
                 () => "Correct! You earned LAS dollars. Spend them in the Space Dock on new ships!",
-                autoAdvance: true),
+                TapAnywhere: true),
 
             // Continue button
             new TutorialStep(
                 TutorialStepId.Continue,
                 GameStage.Playing,
-                () => IsRaceScreenActive() && _turns.State == TurnState.ShowingFeedback ? ToScreen(_continueButton) : null,
+                () => IsInPlay() && _turns.State == TurnState.ShowingFeedback ? BoundsOf(_continueButton) : null,
                 () => "Tap Continue to finish your turn.",
-                completion: () => IsRaceScreenActive() && _turns.State != TurnState.ShowingFeedback),
+                AutoAdvance: () => IsInPlay() && _turns.State != TurnState.ShowingFeedback),
 
             // Rival Turn
             new TutorialStep(
@@ -150,47 +150,47 @@ public partial class Game1 : Game
                 GameStage.Playing,
                 () => null,
                 () => "Now watch your rival take a turn!",
-                completion: () => IsRaceScreenActive() && !_turns.ActivePlayer.IsAi && _turns.State == TurnState.AwaitingRoll),
+                AutoAdvance: () => IsInPlay() && !_turns.ActivePlayer.IsAi && _turns.State == TurnState.AwaitingRoll),
 
             // Menu button for shop
             new TutorialStep(
                 TutorialStepId.MenuBtn,
                 GameStage.Playing,
-                () => ToScreen(_menuButton),
+                () => BoundsOf(_menuButton),
                 () => "Great racing! Let's visit the Space Dock. Tap Menu.",
-                autoAdvance: false),
+                TapAnywhere: false),
 
             // Back in Menu
             new TutorialStep(
                 TutorialStepId.SpaceDock,
                 GameStage.BoardSelect,
-                () => ToScreen(_changeShipButton),
+                () => BoundsOf(_changeShipButton),
                 () => "Tap Space Dock to see the ships you can buy.",
-                autoAdvance: false),
+                TapAnywhere: false),
 
             // Select Ship button
             new TutorialStep(
                 TutorialStepId.SelectShip,
                 GameStage.SpaceDock,
-                () => ToScreen(_spaceDockSelectShipButton),
+                () => BoundsOf(_spaceDockSelectShipButton),
                 () => "Tap Select Ship to look at the ships. You can customize your engines here too!",
-                autoAdvance: false),
+                TapAnywhere: false),
 
             // Ship Selection
             new TutorialStep(
                 TutorialStepId.BackToDock,
                 GameStage.ShipSelect,
-                () => ToScreen(_shipSelectBackButton),
+                () => BoundsOf(_shipSelectBackButton),
                 () => "Cool ships! Earn more LAS dollars to unlock them. Tap Back.",
-                autoAdvance: false),
+                TapAnywhere: false),
 
             // Back to boards
             new TutorialStep(
                 TutorialStepId.BackToBoards,
                 GameStage.SpaceDock,
-                () => ToScreen(_spaceDockBackButton),
+                () => BoundsOf(_spaceDockBackButton),
                 () => "Tap Back to return to the systems.",
-                autoAdvance: false),
+                TapAnywhere: false),
 
             // Done
             new TutorialStep(
@@ -198,7 +198,7 @@ public partial class Game1 : Game
                 GameStage.BoardSelect,
                 () => null,
                 () => "You're ready, racer! Only the Kestrel System is open for now. Get a perfect score - every answer right - to unlock the next system, and so on!",
-                autoAdvance: true),
+                TapAnywhere: true),
         ];
     }
 
@@ -501,7 +501,7 @@ public partial class Game1 : Game
             // The disabled look is drawn by hand as a dim panel with grey text. It vertically
             // centres the label at 430 + 19 inside the 52 px button.
             NineSlice.Draw(_spriteBatch, _panelLandscape, _authPrimaryButton.Bounds, cornerInset: PanelLandscapeCornerInset,
-                fillTint: new Color(40, PanelSafeTop, 80));
+                tint: new Color(40, PanelSafeTop, 80));
             var textSize = _font.MeasureString(_authPrimaryButton.Label);
             _spriteBatch.DrawString(_font, _authPrimaryButton.Label,
                 new Vector2(VirtualWidth / 2f - textSize.X / 2f, 430 + 19f),
@@ -549,7 +549,7 @@ public partial class Game1 : Game
         else
         {
             NineSlice.Draw(_spriteBatch, _panelLandscape, _authPrimaryButton.Bounds, cornerInset: PanelLandscapeCornerInset,
-                fillTint: new Color(40, PanelSafeTop, 80));
+                tint: new Color(40, PanelSafeTop, 80));
             var textSize = _font.MeasureString(_authPrimaryButton.Label);
             _spriteBatch.DrawString(_font, _authPrimaryButton.Label,
                 new Vector2(VirtualWidth / 2f - textSize.X / 2f, 470 + 17f),

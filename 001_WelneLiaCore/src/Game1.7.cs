@@ -7,7 +7,6 @@ using WelneLia.Core.Auth;
 using WelneLia.Core.Board;
 using WelneLia.Core.Gameplay;
 using WelneLia.Core.Multiplayer;
-using WelneLia.Core.Questions;
 using WelneLia.Core.Rendering;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -303,7 +302,7 @@ public partial class Game1 : Game
     // `y`, recording each figure's hit box as it goes.
     void DrawCreditsXpStrip(int y)
     {
-        var creditsText = ProgressManager.LasCredits.ToString();
+        var creditsText = ProgressManager.MilaTo.ToString();
         var xpText = $"XP: {ProgressManager.TotalXp}";
         float creditsWidth = _font!.MeasureString(creditsText).X;
         float xpWidth = _font.MeasureString(xpText).X;
@@ -396,7 +395,7 @@ public partial class Game1 : Game
             var enterCodeWidth = _font!.MeasureString("Enter Room Code").X;
             _spriteBatch!.DrawString(_font!, "Enter Room Code", new Vector2(VirtualWidth / 2f - enterCodeWidth / 2f, 140), new Color(180, 195, 235));
             var inputRect = new Rectangle(VirtualWidth / 2 - 180, 175, 360, 46);
-            DrawAuthField(inputRect, "", _multiplayerJoinInput.ToUpperInvariant(), isSecret: false);
+            DrawAuthField(inputRect, "", _multiplayerJoinInput.ToUpperInvariant(), isPassword: false, active: true);
             _mpJoinConfirmButton = new UiButton { Bounds = new Rectangle(VirtualWidth / 2 - 100, 240, 200, 44), Label = "Join" };
             DrawButton(_mpJoinConfirmButton);
 

@@ -266,7 +266,7 @@ namespace WelneLia.Core
 
             var coinSlot = FrameSlot(0.1796f, 0.8629f, 0.1192f, 0.1371f);
             _coinSlotRect = coinSlot; _creditsHitbox = coinSlot;
-            string creditsText = ProgressManager.LasCredits.ToString();
+            string creditsText = ProgressManager.MilaTo.ToString();
             var creditsSize = _displayFont.MeasureString(creditsText) * 0.85f;
             float creditsX = coinSlot.X + 8;
             float coinIconY = coinSlot.Y + (coinSlot.Height - 48) / 2f;
@@ -288,10 +288,10 @@ namespace WelneLia.Core
             var rollSlot = FrameSlot(0.8383f, 0.8629f, 0.1557f, 0.1371f);
             // The button is rebuilt every frame so its bounds follow the layout, but it is drawn
             // only when the local player may roll.
-            bool rollEnabled = _turns.State == TurnState.WaitingForRoll && _turns.CanRoll && (!_isMultiplayer || !_mpWaitingForOpponent);
+            bool rollEnabled = _turns.State == TurnState.AwaitingRoll && _turns.CanRoll && (!_isMultiplayer || !_mpWaitingForOpponent);
             _rollButton = new UiButton { Bounds = InsetRect(rollSlot, 24), Label = "ROLL" };
             if (rollEnabled) DrawButton(_rollButton);
-            else if (_turns.State == TurnState.WaitingForRoll && (_turns.ActivePlayer.IsAi || (_isMultiplayer && _mpWaitingForOpponent)))
+            else if (_turns.State == TurnState.AwaitingRoll && (_turns.ActivePlayer.IsAi || (_isMultiplayer && _mpWaitingForOpponent)))
             { string busyText = _isMultiplayer && _mpWaitingForOpponent ? GetOpponentName() + " is rolling..." : _turns.ActivePlayer.Name + " is rolling..."; var busyTextSizeForText = _font.MeasureString(busyText); _spriteBatch.DrawString(_font, busyText, new Vector2(rollSlot.Center.X - busyTextSizeForText.X / 2f, rollSlot.Center.Y - busyTextSizeForText.Y / 2f), Color.LightGray); }
 
             if (_isMultiplayer && MultiplayerManager.ActiveSession != null)

@@ -252,7 +252,7 @@ public partial class Game1
         _spriteBatch.DrawString(_font, hintStr, new Vector2(VirtualWidth / 2f - hintW / 2f * 0.75f / 0.75f, 172f),
             new Color(130, 145, 180), 0, Vector2.Zero, 0.75f, SpriteEffects.None, 0f);
 
-        var accepted = _invitePickerList.Where(t => t.entry.Status == "accepted").ToList();
+        var accepted = _invitePickerList.Where(t => t.Friend.Status == "accepted").ToList();
 
         if (_friendsListBusy)
         {
@@ -272,7 +272,7 @@ public partial class Game1
         {
             int rowX = VirtualWidth / 2 - 260;
             int rowY = 200;
-            int checkedCount = accepted.Count(t => t.check);
+            int checkedCount = accepted.Count(t => t.Selected);
             for (int fi = 0; fi < accepted.Count; fi++)
             {
                 var (entry, check) = accepted[fi];
@@ -291,7 +291,7 @@ public partial class Game1
             }
         }
 
-        int checked2 = _invitePickerList.Count(t => t.check);
+        int checked2 = _invitePickerList.Count(t => t.Selected);
         _invitePickerConfirm = new UiButton
         {
             Bounds = new Rectangle(VirtualWidth / 2 - 150, 620, 300, 50),

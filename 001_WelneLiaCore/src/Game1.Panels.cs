@@ -378,7 +378,7 @@ public partial class Game1
                     // Only drawn for locked ships, so the shortfall is computed live from the
                     // current balance each frame. If credits rise above the price while the flash
                     // still runs, the number shown can be zero or negative.
-                    int shortfall = spec.Price - ProgressManager.LasCredits;
+                    int shortfall = spec.Price - ProgressManager.MilaTo;
                     string msg = $"Need {shortfall} more";
                     float mW = _font.MeasureString(msg).X * 0.75f;
                     // Alpha stays at 1 until the timer drops below 0.3 s, then falls linearly. For
@@ -453,7 +453,7 @@ public partial class Game1
 
         int btnX = popupX + 210;
         string nameText = "Name: " + ProgressManager.PlayerName;
-        _changeNameButton = MakeCenteredButton(nameText, btnX, authSectionY + 30, 32);
+        _changeNameButton = CenteredButton(nameText, btnX, authSectionY + 30, 32);
         DrawButton(_changeNameButton);
 
         // Nulled each frame so hidden buttons cannot be hit after sign-out or when the account
@@ -465,13 +465,13 @@ public partial class Game1
         _settingsReplayTutorialButton = null;
         if (SupabaseAuth.IsAuthenticated)
         {
-            _settingsManageSubButton = MakeCenteredButton("Manage Subscription", btnX, authSectionY + 74, 32);
+            _settingsManageSubButton = CenteredButton("Manage Subscription", btnX, authSectionY + 74, 32);
             DrawButton(_settingsManageSubButton);
-            _settingsFamilyCodesButton = MakeCenteredButton("Family Codes", btnX, authSectionY + 116, 32);
+            _settingsFamilyCodesButton = CenteredButton("Family Codes", btnX, authSectionY + 116, 32);
             DrawButton(_settingsFamilyCodesButton);
-            _settingsLogOutButton = MakeCenteredButton("Log Out", btnX, authSectionY + 158, 32);
+            _settingsLogOutButton = CenteredButton("Log Out", btnX, authSectionY + 158, 32);
             DrawButton(_settingsLogOutButton);
-            _settingsReplayTutorialButton = MakeCenteredButton("Replay Tutorial", btnX, authSectionY + 200, 32);
+            _settingsReplayTutorialButton = CenteredButton("Replay Tutorial", btnX, authSectionY + 200, 32);
             DrawButton(_settingsReplayTutorialButton);
 
             // These are only reset inside the signed-in branch. When signed out, they keep
@@ -483,7 +483,7 @@ public partial class Game1
                 // Toggle label tracks the current override state so the
                 // button text reads as the action that WILL happen on tap.
                 string toggleLabel = ProgressManager.AllUnlockedOverride ? "Lock All" : "Unlock All";
-                _settingsUnlockAllButton = MakeCenteredButton(toggleLabel, btnX, authSectionY + 244, 32);
+                _settingsUnlockAllButton = CenteredButton(toggleLabel, btnX, authSectionY + 244, 32);
                 DrawButton(_settingsUnlockAllButton);
 
                 // Dev cheat: add credits or xp by typing an amount and tapping Add
@@ -514,7 +514,7 @@ public partial class Game1
 
         // Anchored to the popup bottom, so it follows the height change for the extra account
         // tools.
-        _settingsCloseButton = MakeCenteredButton("Close", btnX, popupY + popupH - 48, 36);
+        _settingsCloseButton = CenteredButton("Close", btnX, popupY + popupH - 48, 36);
         DrawButton(_settingsCloseButton);
 
         // FAMILY CODES info popup draws ON TOP of the settings card when open.

@@ -263,7 +263,7 @@ public partial class Game1 : Game
 
     // Pending push notification payload
     private string _pendingPushSessionId;
-    private (string, string)? _pendingPushToken;
+    private (string token, string platform)? _pendingPushToken;
 
     private UiButton _unlockAllButton;
     private readonly Dictionary<int, float> _shipBuyFlashTimers = new();

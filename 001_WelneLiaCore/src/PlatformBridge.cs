@@ -39,5 +39,9 @@ namespace WelneLia.Core
         /// Defaults to standard error, so logging works before any host assigns its own sink.
         /// </summary>
         public static Action<string> Log { get; set; } = Console.Error.WriteLine;
+        /// <summary>
+        /// Shows the player a short notice (title, message); by default it goes to <see cref="Log"/>.
+        /// </summary>
+        public static Action<string, string> InAppNotify { get; set; } = (title, message) => Log($"{title}: {message}");
     }
 }

@@ -227,7 +227,7 @@ public static class ProgressManager
     /// </summary>
     public static ProgressSnapshot ToSnapshot() => new()
     {
-        MilaTo = MilaTo,
+        LasCredits = MilaTo,
         TotalXp = TotalXp,
         PlayerName = PlayerName,
         SelectedShipId = SelectedShipId,
@@ -243,7 +243,7 @@ public static class ProgressManager
     /// </summary>
     public static void ApplySnapshot(ProgressSnapshot snap)
     {
-        MilaTo = snap.MilaTo;
+        MilaTo = snap.LasCredits;
         TotalXp = snap.TotalXp;
         PlayerName = snap.PlayerName;
         SelectedShipId = snap.SelectedShipId;
@@ -267,7 +267,7 @@ public static class ProgressManager
         _unlockedBoards.UnionWith(snap.UnlockedBoards);
         // Takes the larger balance of each, so credits spent on one side can come back after the
         // merge.
-        MilaTo = Math.Max(MilaTo, snap.MilaTo);
+        MilaTo = Math.Max(MilaTo, snap.LasCredits);
         TotalXp = Math.Max(TotalXp, snap.TotalXp);
         AllUnlockedOverride = AllUnlockedOverride || snap.AllUnlockedOverride;
         if (string.IsNullOrEmpty(PlayerName)) PlayerName = snap.PlayerName;

@@ -163,12 +163,12 @@ public static class FriendsManager
                 string otherId   = incoming ? (row.UserId ?? "") : (row.FriendId ?? "");
                 var    profile   = incoming ? row.Requester : row.Target;
                 var entry = new FriendEntry(
-                    rowId:              row.Id ?? "",
-                    otherId:            otherId,
-                    name:               profile?.DisplayName ?? "Player",
-                    uniqueCode:         profile?.UniqueCode  ?? "",
-                    status:             row.Status ?? "pending",
-                    incoming:           incoming
+                    row.Id ?? "",
+                    otherId,
+                    profile?.DisplayName ?? "Player",
+                    profile?.UniqueCode  ?? "",
+                    row.Status ?? "pending",
+                    incoming
                 );
                 // If we already have an accepted entry for this person, keep it
                 if (!dict.TryGetValue(otherId, out var existing) || (existing.Status != "accepted" && entry.Status == "accepted"))

@@ -1,0 +1,21 @@
+using System.Text.Json;
+using WelneLia.Core.Auth;
+using WelneLia.Core.Gameplay;
+using Xunit;
+
+namespace WelneLia.Tests;
+
+public class ProgressSnapshotTests
+{
+    [Fact]
+    public void CreditsTravelAsLasCreditsBothWays()
+    {
+        var cloud = JsonSerializer.Deserialize<ProgressSnapshot>("""{"las_credits": 57, "player_name": "Ann"}""");
+        ProgressManager.ApplySnapshot(cloud);
+        Assert.Equal(57, ProgressManager.MilaTo);
+
+        var json = JsonSerializer.Serialize(ProgressManager.ToSnapshot());
+        Assert.Contains("\"las_credits\":57", json);
+        Assert.Contains("\"player_name\":\"Ann\"", json);
+    }
+}
