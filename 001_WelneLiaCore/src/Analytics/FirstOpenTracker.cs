@@ -37,7 +37,7 @@ public static class FirstOpenTracker
             // Serializes to an object with a single "platform" property holding the given string.
             var body = JsonSerializer.Serialize(new { platform });
             using var req = new HttpRequestMessage(HttpMethod.Post,
-                "https://backend.example/functions/v1/record-game-first-open");
+                $"{Environment.GetEnvironmentVariable("WELNELIA_BACKEND_URL") ?? "https://backend.example"}/functions/v1/record-game-first-open");
             req.Content = new StringContent(body, Encoding.UTF8, "application/json");
             req.Headers.Add("apikey", "YOUR_API_KEY");
 

@@ -19,7 +19,7 @@ public sealed record FamilyCodeInfo(string Code, bool Redeemed, bool Revoked);
 /// </summary>
 public static class SupabaseAuth
 {
-    internal const string Url = "https://game-backend.example";
+    internal static readonly string Url = Environment.GetEnvironmentVariable("WELNELIA_BACKEND_URL") ?? "https://game-backend.example";
     internal const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
 
     /// <summary>

@@ -22,7 +22,7 @@ public static class FriendsManager
         DefaultIgnoreCondition      = JsonIgnoreCondition.WhenWritingNull
     };
 
-    private const string Url     = "https://example-project.supabase.example";
+    private static readonly string Url = Environment.GetEnvironmentVariable("WELNELIA_BACKEND_URL") ?? "https://example-project.supabase.example";
     private const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
 
     private static HttpRequestMessage BuildAuthRequest(

@@ -21,7 +21,7 @@ namespace WelneLia.Core.Multiplayer;
 /// </summary>
 public static class MultiplayerManager
 {
-	const string Url      = "https://example-project.supabase.example";
+	static readonly string Url = Environment.GetEnvironmentVariable("WELNELIA_BACKEND_URL") ?? "https://example-project.supabase.example";
 	const string AnonKey  = "YOUR_SUPABASE_ANON_KEY";
 	static readonly HttpClient Http = new HttpClient();
 
