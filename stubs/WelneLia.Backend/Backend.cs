@@ -114,6 +114,11 @@ public static class Backend
                     return used.Count > 0;
                 });
                 return redeemed ? Results.Json(new JsonObject { ["ok"] = true }) : Error(400, "That code is not valid or has already been used.", "error");
+            case "match-game":
+                return Results.Json(store.Atomically(() => Match(store, user, body)));
+            case "send-push-notification":
+                // No device can be reached from here: nothing is sent or kept.
+                return Results.Json(new JsonObject { ["delivered"] = 0 });
             default:
                 return Error(404, $"function {name} does not exist");
         }
@@ -147,6 +152,58 @@ public static class Backend
             ["user_id"] = user,
         });
     }
+
+    /// <summary>
+    /// The first caller for a board waits in the queue; the next caller for that board starts a
+    /// two-player session with the one who waited longest in slot 0, and the waiting player learns
+    /// of it on its next call.
+    /// </summary>
+    private static JsonObject Match(Store store, string user, JsonObject body)
+    {
+        string board = Text(body, "board_id");
+        var mine = store.Select("matchmaking_queue", r => Store.Text(r["user_id"]) == user).FirstOrDefault();
+        if (mine?["session_id"] != null)
+        {
+            store.Delete("matchmaking_queue", r => Store.Text(r["user_id"]) == user);
+            return Matched(mine["session_id"]!.ToString(), mine["slot"]!.GetValue<int>());
+        }
+
+        var rival = store.Select("matchmaking_queue", r => Store.Text(r["board_id"]) == board
+                && r["session_id"] == null && Store.Text(r["user_id"]) != user)
+            .OrderBy(r => Store.Text(r["created_at"]), StringComparer.Ordinal).FirstOrDefault();
+        if (rival == null)
+        {
+            store.Delete("matchmaking_queue", r => Store.Text(r["user_id"]) == user);
+            store.Insert("matchmaking_queue", new JsonObject
+            {
+                ["user_id"] = user, ["board_id"] = board, ["player_name"] = Text(body, "player_name"),
+                ["ship_id"] = Text(body, "ship_id"), ["flame_id"] = Text(body, "flame_id"), ["session_id"] = null,
+            });
+            return new JsonObject { ["matched"] = false };
+        }
+
+        var start = new JsonObject { ["tile_index"] = 0, ["fuel"] = 6, ["frozen_next_turn"] = false, ["has_finished"] = false };
+        var session = store.Insert("game_sessions", new JsonObject
+        {
+            ["join_code"] = null, ["board_id"] = board, ["mode"] = "matchmaking", ["status"] = "in_progress",
+            ["host_user_id"] = rival["user_id"]!.DeepClone(), ["max_players"] = 2, ["current_turn"] = 0,
+            ["active_player_slot"] = 0, ["turn_state_json"] = new JsonArray(start, start.DeepClone()),
+        })!;
+        string sessionId = session["id"]!.ToString();
+        foreach (var (player, slot) in new[] { (rival, 0), (body, 1) })
+            store.Insert("game_session_players", new JsonObject
+            {
+                ["session_id"] = sessionId, ["slot"] = slot, ["user_id"] = slot == 0 ? rival["user_id"]!.DeepClone() : user,
+                ["player_name"] = Text(player, "player_name"), ["ship_id"] = Text(player, "ship_id"), ["flame_id"] = Text(player, "flame_id"),
+            });
+        store.Update("matchmaking_queue", r => Store.Text(r["id"]) == Store.Text(rival["id"]),
+            new JsonObject { ["session_id"] = sessionId, ["slot"] = 0 });
+        store.Delete("matchmaking_queue", r => Store.Text(r["user_id"]) == user);
+        return Matched(sessionId, 1);
+    }
+
+    private static JsonObject Matched(string sessionId, int slot) =>
+        new() { ["matched"] = true, ["session_id"] = sessionId, ["slot"] = slot };
 
     /// <summary>An XP event adds its amount to the player's total on the profile.</summary>
     private static void AddXp(Store store, JsonObject xpEvent)
