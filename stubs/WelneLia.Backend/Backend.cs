@@ -15,6 +15,7 @@ public static class Backend
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.WebHost.UseUrls(builder.Configuration["urls"] ?? DefaultUrl);
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.AddSingleton<Store>();
         builder.Services.AddSingleton<Accounts>();
         var app = builder.Build();
