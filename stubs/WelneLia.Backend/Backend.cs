@@ -54,7 +54,9 @@ public static class Backend
         var request = context.Request;
         if (accounts.UserOf(request) == null) return Error(401, "A signed-in bearer token is required");
         if (!Store.HasTable(table)) return Error(404, $"relation \"{table}\" does not exist");
-        if (request.Method != "GET" && table == "profiles") return Error(403, "profiles cannot be changed here");
+        // Accounts and family codes change only through the functions (and a test's own calls).
+        if (request.Method != "GET" && table is "profiles" or "math_game_family_codes")
+            return Error(403, $"{table} cannot be changed here");
 
         var query = RestQuery.Parse(request.Query);
         string prefer = request.Headers["Prefer"].ToString();
