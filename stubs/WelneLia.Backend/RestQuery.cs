@@ -8,7 +8,7 @@ namespace WelneLia.Backend;
 
 public sealed class RestQuery
 {
-    private static readonly HashSet<string> Reserved = ["select", "order", "limit", "or", "and"];
+    private static readonly HashSet<string> Reserved = ["select", "order", "limit", "or"];
 
     public required Func<JsonObject, bool> Where { get; init; }
     public string? Select { get; init; }
@@ -23,7 +23,7 @@ public sealed class RestQuery
             foreach (var value in values)
             {
                 if (value == null) continue;
-                if (name is "or" or "and") tests.Add(Group(name, value));
+                if (name == "or") tests.Add(Group(name, value));
                 else if (!Reserved.Contains(name)) tests.Add(Condition(name, value));
             }
         }
@@ -95,11 +95,11 @@ public sealed class RestQuery
         return kind == "or" ? row => terms.Any(t => t(row)) : row => terms.All(t => t(row));
     }
 
-    /// <summary>One term of or=(...): and(...), or(...), or col.op.value.</summary>
+    /// <summary>One term of or=(...): and(...) or col.op.value.</summary>
     private static Func<JsonObject, bool> Term(string term)
     {
-        if (term.StartsWith("and(") || term.StartsWith("or("))
-            return Group(term[..term.IndexOf('(')], term[term.IndexOf('(')..]);
+        if (term.StartsWith("and("))
+            return Group("and", term["and".Length..]);
         int dot = term.IndexOf('.');
         return Condition(term[..dot], term[(dot + 1)..]);
     }
@@ -112,7 +112,6 @@ public sealed class RestQuery
         return op switch
         {
             "eq" => row => Store.Text(row[column]) == value,
-            "neq" => row => Store.Text(row[column]) != value,
             "is" => row => Store.Text(row[column]) == (value == "null" ? null : value),
             _ => throw new BadHttpRequestException($"unsupported operator {op}"),
         };
