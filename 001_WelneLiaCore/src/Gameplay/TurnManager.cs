@@ -81,7 +81,6 @@ public class TurnManager
                 MoveProgress -= 1f;
                 Step();
             }
-            if (State != TurnState.Moving) MoveProgress = 0f;
             return;
         }
         if (!ActivePlayer.IsAi || State == TurnState.GameOver) return;
