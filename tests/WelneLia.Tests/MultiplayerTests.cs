@@ -25,6 +25,7 @@ public class MultiplayerTests(StandIn standIn)
     }
 
     private static readonly PropertyInfo ActiveSession = typeof(MultiplayerManager).GetProperty(nameof(MultiplayerManager.ActiveSession))!;
+    private static readonly PropertyInfo AccessToken = typeof(SupabaseAuth).GetProperty(nameof(SupabaseAuth.AccessToken))!;
     private Racer _current;
 
     private async Task<Racer> NewRacer(string name)
@@ -45,6 +46,9 @@ public class MultiplayerTests(StandIn standIn)
         ActiveSession.SetValue(null, racer.Session);
         _current = racer;
     }
+
+    /// <summary>The game still holds a session, but the server no longer takes its token.</summary>
+    private static void ExpireToken() => AccessToken.SetValue(null, "expired");
 
     private static MultiplayerPlayerState[] States(params int[] tiles) =>
         tiles.Select(t => new MultiplayerPlayerState { TileIndex = t, Fuel = 12 - t, HasFinished = t == 27 }).ToArray();
@@ -151,6 +155,9 @@ public class MultiplayerTests(StandIn standIn)
         Assert.All(incoming, f => Assert.Equal(("pending", true), (f.Status, f.Incoming)));
         var fromJay = incoming.Single(f => f.FriendId == jay.Id);
         Assert.Equal(("Jay", jay.Code), (fromJay.Name, fromJay.FriendCode));
+        ExpireToken();
+        Assert.False(await FriendsManager.AcceptFriendRequestAsync(fromJay.RowId, jay.Id));
+        await As(kim);
         Assert.True(await FriendsManager.AcceptFriendRequestAsync(fromJay.RowId, jay.Id));
         Assert.Equal(new[] { "Lea:pending", "Jay:accepted" }, (await FriendsManager.GetFriendsAsync()).Select(f => $"{f.Name}:{f.Status}"));
 
@@ -170,6 +177,9 @@ public class MultiplayerTests(StandIn standIn)
         await As(mia);
         Assert.True((await MultiplayerManager.CreateSessionAsync("board1", 2, "friend_invite")).Success);
         string session = MultiplayerManager.ActiveSession.SessionId;
+        ExpireToken();
+        Assert.False(await FriendsManager.SendInviteAsync(session, ned.Id, "Mia", "board1", 2));
+        await As(mia);
         Assert.True(await FriendsManager.SendInviteAsync(session, ned.Id, "Mia", "board1", 2));
 
         await As(ned);

@@ -79,7 +79,7 @@ public static class FriendsManager
             var json = JsonSerializer.Serialize(new { user_id = SupabaseAuth.UserId, friend_id = friendId, status = "pending" });
             using var req = BuildAuthRequest(HttpMethod.Post, $"{Url}/rest/v1/friends", json,
                 new[] { (("Prefer"), "return=minimal") });
-            var resp = await Http.SendAsync(req);
+            using var resp = await Http.SendAsync(req);
             if (!resp.IsSuccessStatusCode)
             {
                 var body = await resp.Content.ReadAsStringAsync();
@@ -102,18 +102,18 @@ public static class FriendsManager
             var patchJson = JsonSerializer.Serialize(new { status = "accepted" });
             // The PATCH marks the request row accepted, and the POST adds the mirrored row for the
             // current user. The merge-duplicates preference turns that POST into an upsert, so a
-            // retry does not fail on a conflict. Neither response status is checked, so true only
-            // means that no exception was thrown.
+            // retry does not fail on a conflict. A refused request of either kind returns false.
             using var patchReq = BuildAuthRequest(HttpMethod.Patch, $"{Url}/rest/v1/friends?id=eq.{rowId}", patchJson,
                 new[] { (("Prefer"), "return=minimal") });
-            await Http.SendAsync(patchReq);
+            using var patchResp = await Http.SendAsync(patchReq);
+            if (!patchResp.IsSuccessStatusCode) return false;
 
             // Insert reverse row (upsert)
             var insertJson = JsonSerializer.Serialize(new { user_id = SupabaseAuth.UserId, friend_id = friendId, status = "accepted" });
             using var insertReq = BuildAuthRequest(HttpMethod.Post, $"{Url}/rest/v1/friends", insertJson,
                 new[] { (("Prefer"), "resolution=merge-duplicates,return=minimal") });
-            await Http.SendAsync(insertReq);
-            return true;
+            using var insertResp = await Http.SendAsync(insertReq);
+            return insertResp.IsSuccessStatusCode;
         }
         catch { return false; }
     }
@@ -201,9 +201,9 @@ public static class FriendsManager
             });
             using var invReq = BuildAuthRequest(HttpMethod.Post, $"{Url}/rest/v1/game_invites",
                 json, new[] { (("Prefer"), "return=minimal") });
-            // The invite insert result is not checked. The push notification is still attempted,
-            // and the method returns true unless an exception is thrown.
-            await Http.SendAsync(invReq);
+            // A refused invite insert returns false, and no push notification is sent for it.
+            using var invResp = await Http.SendAsync(invReq);
+            if (!invResp.IsSuccessStatusCode) return false;
 
             // Push via edge function
             var pushJson = JsonSerializer.Serialize(new

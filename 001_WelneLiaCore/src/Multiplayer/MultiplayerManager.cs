@@ -135,9 +135,11 @@ public static class MultiplayerManager
 			using var pReq = BuildAuthRequest(HttpMethod.Post,
 				$"{Url}/rest/v1/game_session_players", playerBody,
 				("Prefer", "return=minimal"));
-			// The host's player-row insert result is not checked, so the session can be created
-			// and saved locally even if slot 0 was never registered on the server.
-			await Http.SendAsync(pReq);
+			// A refused host player-row insert fails the create, so no session is saved without
+			// slot 0 on the server.
+			using var pResp = await Http.SendAsync(pReq);
+			if (!pResp.IsSuccessStatusCode)
+				return (false, null, TryExtractError(await pResp.Content.ReadAsStringAsync()));
 
 			// Only the host's slot is filled; other slots stay null until PollLobbyAsync reads the
 			// joined players.
