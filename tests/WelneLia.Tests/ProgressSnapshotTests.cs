@@ -18,4 +18,16 @@ public class ProgressSnapshotTests
         Assert.Contains("\"las_credits\":57", json);
         Assert.Contains("\"player_name\":\"Ann\"", json);
     }
+
+    [Fact]
+    public void ACloudSaveThatEndsCancelledStaysPending()
+    {
+        ProgressManager.CloudSaveDelegate = () => Task.FromCanceled<bool>(new CancellationToken(true));
+        try
+        {
+            ProgressManager.AddCredits(5);
+            Assert.True(SpinWait.SpinUntil(() => ProgressManager.HasPendingCloudSync, TimeSpan.FromSeconds(5)));
+        }
+        finally { ProgressManager.CloudSaveDelegate = null; }
+    }
 }

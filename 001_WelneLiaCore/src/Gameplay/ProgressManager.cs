@@ -185,9 +185,9 @@ public static class ProgressManager
         {
             _ = cloudTask.ContinueWith(t =>
             {
-                // Checking IsFaulted first keeps Result from being read on a faulted task; a
-                // cancelled task throws here and is not caught.
-                _cloudSyncPending = t.IsFaulted || !t.Result;
+                // Only a task that ran to completion has a Result; a faulted or cancelled push
+                // stays pending.
+                _cloudSyncPending = t.Status != TaskStatus.RanToCompletion || !t.Result;
                 WriteLocalFile();
             }, TaskScheduler.Default);
         }
