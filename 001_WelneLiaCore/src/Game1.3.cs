@@ -82,6 +82,10 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             {
                 HandleScrollZoom(mouse);
             }
+            else
+            {
+                _previousScrollValue = mouse.ScrollWheelValue;
+            }
         }
 
         // These are edge flags against the previous frame. Every early return below must store
@@ -203,9 +207,8 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
 
     private void HandleScrollZoom(MouseState mouse)
     {
-        // MonoGame reports the wheel as a running total. The first call after start compares
-        // against the stored previous value, so one large jump is possible if that value was never
-        // set.
+        // MonoGame reports the wheel as a running total. The stored previous value follows the
+        // wheel outside play too, so scrolling done elsewhere does not jump the zoom here.
         int scrollDelta = mouse.ScrollWheelValue - _previousScrollValue;
         _previousScrollValue = mouse.ScrollWheelValue;
 
@@ -471,11 +474,11 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
                     _multiplayerStatusText = "Joining...";
                     // The continuation runs on a thread-pool thread and writes UI fields and
                     // _stage directly. It is not marshalled to the game thread.
+                    // The code is taken at the tap, so edits made after it don't change what is sent.
+                    string joinCode = _multiplayerJoinInput;
                     Task.Run(async () =>
                     {
-                        // The closure reads _multiplayerJoinInput when the task runs, so edits
-                        // made after the tap can change which code is sent.
-                        var (ok, err) = await WelneLia.Core.Multiplayer.MultiplayerManager.JoinSessionAsync(_multiplayerJoinInput);
+                        var (ok, err) = await WelneLia.Core.Multiplayer.MultiplayerManager.JoinSessionAsync(joinCode);
                         if (ok)
                         {
                             _multiplayerStatusText = "";

@@ -98,7 +98,7 @@ public partial class Game1 : Game
                 GameStage.Playing,
                 () => null,
                 () => "Zoom! Every planet you pass uses 1 fuel.",
-                AutoAdvance: () => IsInPlay() && _turns.State != TurnState.ShowingQuestion && _turns.State != TurnState.AwaitingRoll,
+                AutoAdvance: () => IsInPlay() && _turns.State != TurnState.Moving && _turns.State != TurnState.AwaitingRoll,
                 TapAnywhere: false),
 
             // Fuel explanation

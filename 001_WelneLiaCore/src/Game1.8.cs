@@ -249,7 +249,7 @@ public partial class Game1 : Game
             }
 
             string label = i == 0 ? "1 Opponent" : $"{i + 1} Opponents";
-            float labelWidth = MeasureLabelWidth(_font, label, 1f);
+            float labelWidth = MeasureLabelWidth(_font, label, 2f);
             DrawLabel(_font, label, new Vector2(card.Center.X - labelWidth / 2f, card.Bottom - 28),
                 new Color(200, 210, 235), 2f);
 

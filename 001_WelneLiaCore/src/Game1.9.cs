@@ -228,7 +228,7 @@ namespace WelneLia.Core
             // Pass 2 — lay the frozen overlay over that silhouette: the overlay color is
             // weighted by the ship's alpha and the ship's alpha is kept, so the overlay
             // only shows where the ship's pixels are opaque.
-            var sourceInBlend = new BlendState
+            using var sourceInBlend = new BlendState
             {
                 ColorSourceBlend = Blend.DestinationAlpha,
                 ColorDestinationBlend = Blend.InverseSourceAlpha,

@@ -360,7 +360,7 @@ public partial class Game1
 
         // Fractional position within the segment's sample range
         float exact = t * segLen;
-        int localIdx = (int)exact;
+        int localIdx = Math.Min((int)exact, segLen - 1);
         float frac = exact - localIdx;
 
         // Keeps a inside the segment when t is 1.

@@ -320,6 +320,7 @@ public static class SupabaseAuth
         RefreshToken = null;
         AccessToken  = null;
         CachedAccessLevel = AccessLevel.None;
+        FriendCode   = null;
         AgentId      = null;
         // Removing the file stops the next launch from auto-login. The in-memory fields are
         // cleared first.

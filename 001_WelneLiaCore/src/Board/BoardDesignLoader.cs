@@ -139,7 +139,7 @@ public static class BoardDesignLoader
             // order entirely.
             var finishTile = functionalObjects.FirstOrDefault(o => o.Role == "Finish");
             var remaining = functionalObjects
-                .Where(o => o.Role != "Start" && o.Role != "Finish")
+                .Where(o => o != startTile && o.Role != "Start" && o.Role != "Finish")
                 .ToList();
 
             // Capacity is a hint only; the resulting list can be shorter than the original when
