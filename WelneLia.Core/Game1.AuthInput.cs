@@ -36,31 +36,30 @@ public partial class Game1 : Game
         if (_musicVolDownButton?.Contains(pt) == true)
         {
             AudioManager.PlaySfx(Sfx.ButtonClick);
-            // The volume step reuses MinOverviewZoom. Changing that constant also changes how far
-            // each tap moves the volume. The clamp keeps volume within 0 to 1, and every change is
-            // saved at once.
-            AudioManager.MusicVolume = Math.Clamp(AudioManager.MusicVolume - MinOverviewZoom, 0f, 1f);
+            // Each tap moves the volume by 0.05. The clamp keeps volume within 0 to 1, and every
+            // change is saved at once.
+            AudioManager.MusicVolume = Math.Clamp(AudioManager.MusicVolume - 0.05f, 0f, 1f);
             ProgressManager.SaveAudioSettings();
             return true;
         }
         if (_musicVolUpButton?.Contains(pt) == true)
         {
             AudioManager.PlaySfx(Sfx.ButtonClick);
-            AudioManager.MusicVolume = Math.Clamp(AudioManager.MusicVolume + MinOverviewZoom, 0f, 1f);
+            AudioManager.MusicVolume = Math.Clamp(AudioManager.MusicVolume + 0.05f, 0f, 1f);
             ProgressManager.SaveAudioSettings();
             return true;
         }
         if (_sfxVolDownButton?.Contains(pt) == true)
         {
             AudioManager.PlaySfx(Sfx.ButtonClick);
-            AudioManager.SfxVolume = Math.Clamp(AudioManager.SfxVolume - MinOverviewZoom, 0f, 1f);
+            AudioManager.SfxVolume = Math.Clamp(AudioManager.SfxVolume - 0.05f, 0f, 1f);
             ProgressManager.SaveAudioSettings();
             return true;
         }
         if (_sfxVolUpButton?.Contains(pt) == true)
         {
             AudioManager.PlaySfx(Sfx.ButtonClick);
-            AudioManager.SfxVolume = Math.Clamp(AudioManager.SfxVolume + MinOverviewZoom, 0f, 1f);
+            AudioManager.SfxVolume = Math.Clamp(AudioManager.SfxVolume + 0.05f, 0f, 1f);
             ProgressManager.SaveAudioSettings();
             return true;
         }

@@ -20,7 +20,7 @@ namespace WelneLia.Core
 
             DrawCreditsXpStrip(84);
 
-            _spaceDockBackButton = new UiButton { Bounds = new Rectangle(30, PanelSafeLeft, 130, 42), Label = "Back" };
+            _spaceDockBackButton = new UiButton { Bounds = new Rectangle(30, 26, 130, 42), Label = "Back" };
             DrawButton(_spaceDockBackButton);
 
             // Settings
@@ -530,7 +530,7 @@ namespace WelneLia.Core
                     _answerInput = _answerInput.Substring(0, _answerInput.Length - 1);
                 }
             }
-            else if (_answerInput.Length < 3)
+            else if (_answerInput.Length < MaxAnswerDigits)
             {
                 AudioManager.PlaySfx(Sfx.KeypadTap);
                 _answerInput += key;

@@ -269,8 +269,8 @@ public partial class Game1 : Game
         // rect it moves exactly with the board.
         Matrix starfieldCamera = _cameraWorldRect is not null
             ? (_viewMode == ViewMode.Cinematic
-                ? BuildCinematicCamera(Math.Min(CinematicZoom, 0.25f))
-                : BuildOverviewCamera(Math.Min(_overviewZoom, 0.25f))) * _screenTransform
+                ? BuildCinematicCamera(Math.Min(CinematicZoom, MaxBackgroundZoom))
+                : BuildOverviewCamera(Math.Min(_overviewZoom, MaxBackgroundZoom))) * _screenTransform
             : boardCamera;
         // Pre-render the track road to an offscreen canvas for this camera.
         PreRenderTrackRoad(boardCamera);
@@ -447,7 +447,7 @@ public partial class Game1 : Game
         Vector2 c = _layout.SunCenter;
         // The sun is a fixed 260 px world square centred on SunCenter, so its offset is 130 on
         // each side.
-        Rectangle dest = new((int)(c.X - 130), (int)(c.Y - 130), 260, 260);
+        Rectangle dest = new((int)(c.X - BoardLayout.SunRadius), (int)(c.Y - BoardLayout.SunRadius), 260, 260);
         _spriteBatch.Draw(_sunTexture, dest, Color.White);
     }
 
@@ -460,7 +460,7 @@ public partial class Game1 : Game
     {
         Color border = active ? AccentCyan : new Color(60, 80, 120);
         DrawRoundedPanel(bounds, new Color(10, 14, 34), border, 6, active ? 2 : 1);
-        DrawLabel(_font, label, new Vector2(bounds.X, bounds.Y - PanelSafeLeft), new Color(140, 160, 200), 2.0f);
+        DrawLabel(_font, label, new Vector2(bounds.X, bounds.Y - 26), new Color(140, 160, 200), 2.0f);
 
         // Passwords show one asterisk per character. The cursor bar or a space is appended so the
         // text width does not jump as it blinks.
@@ -501,7 +501,7 @@ public partial class Game1 : Game
             // The disabled look is drawn by hand as a dim panel with grey text. It vertically
             // centres the label at 430 + 19 inside the 52 px button.
             NineSlice.Draw(_spriteBatch, _panelLandscape, _authPrimaryButton.Bounds, cornerInset: PanelLandscapeCornerInset,
-                tint: new Color(40, PanelSafeTop, 80));
+                tint: new Color(40, 50, 80));
             var textSize = _font.MeasureString(_authPrimaryButton.Label);
             _spriteBatch.DrawString(_font, _authPrimaryButton.Label,
                 new Vector2(VirtualWidth / 2f - textSize.X / 2f, 430 + 19f),
@@ -549,7 +549,7 @@ public partial class Game1 : Game
         else
         {
             NineSlice.Draw(_spriteBatch, _panelLandscape, _authPrimaryButton.Bounds, cornerInset: PanelLandscapeCornerInset,
-                tint: new Color(40, PanelSafeTop, 80));
+                tint: new Color(40, 50, 80));
             var textSize = _font.MeasureString(_authPrimaryButton.Label);
             _spriteBatch.DrawString(_font, _authPrimaryButton.Label,
                 new Vector2(VirtualWidth / 2f - textSize.X / 2f, 470 + 17f),

@@ -80,7 +80,7 @@ public partial class Game1
             var rect = new Rectangle(slotStartX + slotIdx * (slotW + slotSpacing), 260, slotW, 80);
             var occupied = slotIdx < playerNames.Length && !string.IsNullOrEmpty(playerNames[slotIdx]);
             var panelColor = occupied ? new Color(35, 50, 70) : new Color(25, 30, 45);
-            NineSlice.Draw(_spriteBatch, _panelLandscape, rect, 45, panelColor);
+            NineSlice.Draw(_spriteBatch, _panelLandscape, rect, PanelLandscapeCornerInset, panelColor);
 
             string playerName = occupied ? playerNames[slotIdx] : "Waiting...";
             var nameColor = occupied ? new Color(200, 220, 255) : new Color(90, 100, 130);
@@ -124,7 +124,7 @@ public partial class Game1
     // ── Friends screen ────────────────────────────────────────────────────────
     private void DrawFriendsListScreen()
     {
-        _friendsBackButton = new UiButton { Bounds = new Rectangle(30, PanelSafeLeft, 130, 42), Label = "Back" };
+        _friendsBackButton = new UiButton { Bounds = new Rectangle(30, 26, 130, 42), Label = "Back" };
         DrawButton(_friendsBackButton);
 
         float titleW = _displayFont.MeasureString("Friends").X * 0.85f;
@@ -195,7 +195,7 @@ public partial class Game1
         {
             var entry   = _friendsList[fi];
             var rowRect = new Rectangle(rowX, rowY + fi * (rowHeight + 8), 640, rowHeight);
-            NineSlice.Draw(_spriteBatch, _panelLandscape, rowRect, 45, new Color(25, 35, 58));
+            NineSlice.Draw(_spriteBatch, _panelLandscape, rowRect, PanelLandscapeCornerInset, new Color(25, 35, 58));
 
             _spriteBatch.DrawString(_font, entry.Name,
                 new Vector2(rowRect.X + 16, rowRect.Y + 10), new Color(200, 220, 255));
@@ -223,7 +223,7 @@ public partial class Game1
     // ── Invite picker (multi-select up to board max - 1) ─────────────────────
     private void DrawFriendsInvitePickerScreen()
     {
-        _invitePickerBack = new UiButton { Bounds = new Rectangle(30, PanelSafeLeft, 130, 42), Label = "Back" };
+        _invitePickerBack = new UiButton { Bounds = new Rectangle(30, 26, 130, 42), Label = "Back" };
         DrawButton(_invitePickerBack);
 
         float titleW = _displayFont.MeasureString("Invite Friends").X * 0.85f;
@@ -278,7 +278,7 @@ public partial class Game1
                 var (entry, check) = accepted[fi];
                 var rowRect        = new Rectangle(rowX, rowY + fi * 64, 520, 56);
                 var rowColor       = check ? new Color(40, 65, 100) : new Color(22, 32, 52);
-                NineSlice.Draw(_spriteBatch, _panelLandscape, rowRect, 45, rowColor);
+                NineSlice.Draw(_spriteBatch, _panelLandscape, rowRect, PanelLandscapeCornerInset, rowColor);
 
                 var checkBox = new Rectangle(rowRect.X + 12, rowRect.Y + rowRect.Height / 2 - 14, 28, 28);
                 FillRect(checkBox, check ? new Color(80, 180, 255) : new Color(40, 55, 80));
@@ -323,8 +323,8 @@ public partial class Game1
             new Color(140, 160, 200), 0, Vector2.Zero, 0.8f, SpriteEffects.None, 0f);
 
         int btnY         = panelY + 220 - 46 - 22;
-        _inviteAcceptButton  = new UiButton { Bounds = new Rectangle(panelX + 240 - 160 - ButtonCornerInset, btnY, 160, 46), Label = "Accept" };
-        _inviteDeclineButton = new UiButton { Bounds = new Rectangle(panelX + 240 + ButtonCornerInset, btnY, 160, 46), Label = "Decline" };
+        _inviteAcceptButton  = new UiButton { Bounds = new Rectangle(panelX + 240 - 160 - 16, btnY, 160, 46), Label = "Accept" };
+        _inviteDeclineButton = new UiButton { Bounds = new Rectangle(panelX + 240 + 16, btnY, 160, 46), Label = "Decline" };
         DrawButton(_inviteAcceptButton);
         DrawButton(_inviteDeclineButton);
     }

@@ -36,10 +36,10 @@ public partial class Game1
         int halfW = (buttonsSlot.Width - 10) / 2;
         var menuRect = new Rectangle(buttonsSlot.X, buttonsSlot.Y, halfW, buttonsSlot.Height);
         var viewRect = new Rectangle(buttonsSlot.X + halfW + 10, buttonsSlot.Y, halfW, buttonsSlot.Height);
-        _menuButton = new UiButton { Bounds = InsetRect(menuRect, ButtonCornerInset), Label = "Menu" };
+        _menuButton = new UiButton { Bounds = InsetRect(menuRect, 16), Label = "Menu" };
         DrawButton(_menuButton);
         string toggleLabel = _viewMode == ViewMode.Cinematic ? "View: System" : "View: Ship";
-        _viewToggleButton = new UiButton { Bounds = InsetRect(viewRect, ButtonCornerInset), Label = toggleLabel };
+        _viewToggleButton = new UiButton { Bounds = InsetRect(viewRect, 16), Label = toggleLabel };
         DrawButton(_viewToggleButton);
 
         // Clear the speed buttons every frame so input code sees null in multiplayer or after game

@@ -21,15 +21,15 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
     {
         // Viewport sizes are floored at 1 so the aspect-ratio division below never divides by
         // zero, for example while the window is minimised.
-        int screen_width = Math.Max(1, GraphicsDevice.Viewport.Width);
-        int screen_height = Math.Max(1, GraphicsDevice.Viewport.Height);
+        int screenWidth = Math.Max(1, GraphicsDevice.Viewport.Width);
+        int screenHeight = Math.Max(1, GraphicsDevice.Viewport.Height);
         // The virtual canvas is always 720 units tall and its width follows the screen aspect. A
         // 1920x1080 screen gives VirtualWidth = 720 * 1.777 = 1280, and scale = 1080 / 720 = 1.5.
-        VirtualWidth = (int)(720f * ((float)screen_width / screen_height));
-        float scale = screen_height / 720f;
+        VirtualWidth = (int)(VirtualHeight * ((float)screenWidth / screenHeight));
+        float scale = (float)screenHeight / VirtualHeight;
         // Horizontal offset that centres the scaled canvas. The (int) truncation of VirtualWidth
         // can leave a few pixels over, and tx splits them evenly between the two sides.
-        float tx = (screen_width - VirtualWidth * scale) / 2f;
+        float tx = (screenWidth - VirtualWidth * scale) / 2f;
         // Scale is applied before the translation, so tx is in screen pixels and is not multiplied
         // by the scale.
         _screenTransform = Matrix.CreateScale(scale) * Matrix.CreateTranslation(tx, 0f, 0f);
@@ -294,7 +294,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
 
         // Pan limits use the zoom capped at 0.25. Above that zoom, the allowed pan range stays as
         // wide as at 0.25 and does not shrink as the visible area gets smaller.
-        float panZoom  = Math.Min(_overviewZoom, 0.25f);
+        float panZoom  = Math.Min(_overviewZoom, MaxBackgroundZoom);
         float halfVisW = virtualWidth  / 2f / panZoom;
         float halfVisH = virtualHeight / 2f / panZoom;
 

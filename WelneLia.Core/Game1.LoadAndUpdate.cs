@@ -220,7 +220,7 @@ public partial class Game1 : Game
             var sc = loaded.Layout.SunCenter;
             // The sun is drawn as a 260 px square, so it is offset by half of that (130) to centre
             // it on SunCenter.
-            var sunRect = new Rectangle((int)(sc.X - 130f), (int)(sc.Y - 130f), 260, 260);
+            var sunRect = new Rectangle((int)(sc.X - BoardLayout.SunRadius), (int)(sc.Y - BoardLayout.SunRadius), 260, 260);
             _spriteBatch.Draw(_sunTexture, sunRect, Color.White);
 
             // Draw orbit decorations (satellites) at their base phase.
@@ -367,7 +367,7 @@ public partial class Game1 : Game
         {
             // While searching, the game polls every 3 seconds. Lobby and in-game polling use
             // MultiplayerPollInterval.
-            float pollInterval = _stage == GameStage.MultiplayerSearching ? 3f : MultiplayerPollInterval;
+            float pollInterval = _stage == GameStage.MultiplayerSearching ? MatchmakingPollInterval : MultiplayerPollInterval;
             _multiplayerPollTimer += dt;
             if (_multiplayerPollTimer >= pollInterval)
             {
@@ -457,13 +457,13 @@ public partial class Game1 : Game
         var cur = SplinePoint(p.TileIndex, t);
         Vector2 next;
         if (t < 0.95f)
-            next = SplinePoint(p.TileIndex, t + MinOverviewZoom);
+            next = SplinePoint(p.TileIndex, t + 0.05f);
         else
         {
             // The next-segment lookahead is clamped to the second-to-last tile, so the spline is
             // never sampled past the track end.
             int dest = Math.Min(p.TileIndex + 1, _board.Tiles.Count - 2);
-            next = SplinePoint(dest, MinOverviewZoom);
+            next = SplinePoint(dest, 0.05f);
         }
         var dir = next - cur;
         // A tiny direction vector would give an unstable angle, so the previous heading is kept.
@@ -564,12 +564,12 @@ public partial class Game1 : Game
                         // The freeze flash reuses the jump effect duration, so the two animations
                         // take the same time.
                         _freezeFlashTimer = JumpEffectTotalDuration;
-                        _freezeIntroTimer = 3f;
+                        _freezeIntroTimer = FreezeIntroDuration;
                         _freezeIntroPlayer = _turns.ActivePlayer;
                     }
                     else if (_turns.StoryMessage.Contains("burst of energy") || _turns.StoryMessage.Contains("space warp grabs"))
                     {
-                        _jumpIntroTimer = 3f;
+                        _jumpIntroTimer = JumpIntroDuration;
                     }
                     else if (_turns.StoryMessage.Contains("fuel leak"))
                     {

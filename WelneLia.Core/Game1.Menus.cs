@@ -162,7 +162,7 @@ public partial class Game1 : Game
     {
         _mpSearchCancelButton = new UiButton
         {
-            Bounds = new Rectangle(30, PanelSafeLeft, 130, 42),
+            Bounds = new Rectangle(30, 26, 130, 42),
             Label = "Cancel"
         };
         DrawButton(_mpSearchCancelButton);
@@ -196,7 +196,7 @@ public partial class Game1 : Game
     {
         _opponentSelectBackButton = new UiButton
         {
-            Bounds = new Rectangle(30, PanelSafeLeft, 130, 42),
+            Bounds = new Rectangle(30, 26, 130, 42),
             Label = "Back"
         };
         DrawButton(_opponentSelectBackButton);
@@ -296,7 +296,7 @@ public partial class Game1 : Game
         int dockButtonWidth = (int)_font.MeasureString("Space Dock").X + 40;
         _changeShipButton = new UiButton
         {
-            Bounds = new Rectangle(VirtualWidth - 30 - dockButtonWidth, PanelSafeLeft, dockButtonWidth, 42),
+            Bounds = new Rectangle(VirtualWidth - 30 - dockButtonWidth, 26, dockButtonWidth, 42),
             Label = "Space Dock"
         };
         DrawButton(_changeShipButton);
@@ -353,7 +353,7 @@ public partial class Game1 : Game
 
             Color titleColor = playable ? AccentCyan : new Color(95, 100, 122);
             DrawShadowedString(_displayFont, board.Title,
-                new Vector2(cell.X + 14, cell.Bottom - PanelSafeTop), titleColor, 0.55f);
+                new Vector2(cell.X + 14, cell.Bottom - 50), titleColor, 0.55f);
             Color subtitleColor = playable ? new Color(200, 210, 235) : new Color(105, 110, 132);
             DrawLabel(_font, board.Subtitle, new Vector2(cell.X + 14, cell.Bottom - 24),
                 subtitleColor, 1.2f);
@@ -369,7 +369,7 @@ public partial class Game1 : Game
             {
                 Vector2 lockedSize = _font.MeasureString("LOCKED");
                 var badge = new Rectangle(cell.Center.X - (int)lockedSize.X / 2 - 10, cell.Y + 14,
-                    (int)lockedSize.X + 20, PanelSafeLeft);
+                    (int)lockedSize.X + 20, 26);
                 DrawRoundedPanel(badge, new Color(20, 18, 40), new Color(120, 90, 200), 6, 1);
                 _spriteBatch.DrawString(_font, "LOCKED", new Vector2(badge.X + 10, badge.Y + 5),
                     new Color(180, 150, 255));
@@ -379,7 +379,7 @@ public partial class Game1 : Game
             {
                 Vector2 soonSize = _font.MeasureString("COMING SOON");
                 var badge = new Rectangle(cell.Center.X - (int)soonSize.X / 2 - 10, cell.Y + 14,
-                    (int)soonSize.X + 20, PanelSafeLeft);
+                    (int)soonSize.X + 20, 26);
                 DrawRoundedPanel(badge, new Color(42, 32, 18), new Color(255, 180, 90), 6, 1);
                 _spriteBatch.DrawString(_font, "COMING SOON", new Vector2(badge.X + 10, badge.Y + 5),
                     new Color(255, 190, 110));
@@ -453,8 +453,8 @@ public partial class Game1 : Game
             target.Value.Center.X >= VirtualWidth / 2;
 
         // The Playing screen keeps wider margins clear of its own panels.
-        int topMargin = _stage == GameStage.Playing ? 100 : ButtonCornerInset;
-        int bottomMargin = _stage == GameStage.Playing ? 110 : ButtonCornerInset;
+        int topMargin = _stage == GameStage.Playing ? 100 : 16;
+        int bottomMargin = _stage == GameStage.Playing ? 110 : 16;
 
         var lines = WrapText(_font, step.Caption(), 356f);
         int lineHeight = _font.LineSpacing;
@@ -480,7 +480,7 @@ public partial class Game1 : Game
         {
             const int panelW = 280 + 256;
             charX = VirtualWidth / 2 - panelW / 2;
-            boxX = charX + characterWidth + PanelSafeLeft;
+            boxX = charX + characterWidth + 26;
             // The centred layout always puts the box to the right of the character. Forcing
             // targetRight keeps the speech-tip loop pointing left, toward the character.
             targetRight = true;
@@ -488,10 +488,10 @@ public partial class Game1 : Game
         else
         {
             // The character keeps a 70 px margin from the screen edge. The 400 px box sits on its
-            // far side, PanelSafeLeft away from it.
+            // far side, 26 px away from it.
             charX = targetRight ? 70 : VirtualWidth - 70 - characterWidth;
-            boxX = targetRight ? charX + characterWidth + PanelSafeLeft
-                               : charX - PanelSafeLeft - 400;
+            boxX = targetRight ? charX + characterWidth + 26
+                               : charX - 26 - 400;
         }
 
         int boxY = panelY + (panelH - textHeight) / 2;
@@ -503,10 +503,10 @@ public partial class Game1 : Game
         // Speech box, pointed at the character
         var box = new Rectangle(boxX, boxY, 400, textHeight);
         DrawRoundedPanel(box, new Color(8, 14, 34), new Color(70, 210, 170),
-            ButtonCornerInset, 2);
+            16, 2);
         // Three stacked rectangles shrink by 4 px each step (14, 10, 6 px wide). They step 5 px
         // further out each time, forming a tip that points from the box toward the character.
-        int tipY = charY + PanelSafeTop;
+        int tipY = charY + 50;
         var tipColor = new Color(70, 210, 170);
         for (int i = 0; i < 3; i++)
         {
@@ -558,17 +558,17 @@ public partial class Game1 : Game
         float t = _elapsedSeconds;
         // The body bobs 5 px up and down at 0.8 cycles per second. The y offset is computed once
         // and shared by every part, so they move together.
-        float bob = MathF.Sin(t * MathF.PI * 2f * 0.8f) * 5f;
+        float bob = MathF.Sin(t * MathF.PI * 2f * 0.8f) * BoltBobAmplitude;
         int cx = (int)origin.X, ty = (int)(origin.Y + bob);
         var white = new Color(205, 220, 245);
         var dark = new Color(40, 60, 110);
 
         // Antenna stem + glowing tip
-        FillRect(new Rectangle(cx + w / 2 - 2, ty, 4, ButtonCornerInset), dark);
+        FillRect(new Rectangle(cx + w / 2 - 2, ty, 4, 16), dark);
         FillCircle(new Vector2(cx + w / 2, ty), 6f, AccentCyan);
 
         // Head (boxy, eyes centred across it)
-        var head = new Rectangle(cx + w / 2 - 36, ty + ButtonCornerInset, 72, 58);
+        var head = new Rectangle(cx + w / 2 - 36, ty + 16, 72, 58);
         DrawRoundedPanel(head, white, AccentCyan, 14, 3);
         // Eyes close for the last 7% of each two-second cycle, about 0.14 s.
         bool blink = (t * 0.5f) % 1f > 0.93f;

@@ -48,13 +48,13 @@ public partial class Game1
         string bodyText = $"While {current} takes their turn, want to explore the {chartName} chart? Tap a square to reveal it!";
         // The wrap width subtracts the side padding, the 84 px bolt, the gap after it and the
         // close button's column, so no line runs under the X.
-        List<string> lines = WrapText(_font, bodyText, popW - 48 - 84 - ButtonCornerInset - 44);
+        List<string> lines = WrapText(_font, bodyText, popW - 48 - 84 - 16 - 44);
         int lineH = _font.LineSpacing;
         int textH = lines.Count * lineH;
-        int contentH = Math.Max(110 + (int)MathF.Ceiling(5f) * 2, textH);
+        int contentH = Math.Max(110 + (int)MathF.Ceiling(BoltBobAmplitude) * 2, textH);
         // The header block is at least as tall as the bolt. Taller wrapped text pushes the grid
         // down instead of overlapping it.
-        int contentBottom = 24 + contentH + ButtonCornerInset;
+        int contentBottom = 24 + contentH + 16;
         int popH = contentBottom + gridH + 24;
 
         int popX = VirtualWidth / 2 - popW / 2;
@@ -70,7 +70,7 @@ public partial class Game1
         int boltY = insetY + (contentH - 110) / 2;
         DrawBolt(new Vector2(insetX, boltY), 84, 110);
 
-        int textX = insetX + 84 + ButtonCornerInset;
+        int textX = insetX + 84 + 16;
         int textStartY = insetY + (contentH - textH) / 2;
         for (int i = 0; i < lines.Count; i++)
             _spriteBatch.DrawString(_font, lines[i], new Vector2(textX, textStartY + i * lineH), new Color(225, 235, 255));
@@ -113,8 +113,8 @@ public partial class Game1
                 // board spec with a different order maps old reveals onto other products.
                 bool revealed = _waitingActivityRevealed.Contains((r, c));
                 Rectangle inner = cell; inner.Inflate(-2, -2);
-                Color fill = revealed ? new Color(30, 80, 70) : new Color(ButtonCornerInset, 24, 46);
-                Color border = revealed ? new Color(90, 230, 190) : new Color(PanelSafeTop, 70, 110);
+                Color fill = revealed ? new Color(30, 80, 70) : new Color(16, 24, 46);
+                Color border = revealed ? new Color(90, 230, 190) : new Color(50, 70, 110);
                 DrawRoundedPanel(inner, fill, border, 6, 2);
                 string text = revealed ? (n * factor).ToString() : "?";
                 Vector2 sz = _font.MeasureString(text);
@@ -168,8 +168,8 @@ public partial class Game1
         _infoPopupFinanceButton = null;
         if (_infoPopup == InfoPopupKind.Credits)
         {
-            Vector2 titleMeas = _displayFont.MeasureString("LAS DOLLARS") * HyperDriveFlashDuration;
-            DrawShadowedString(_displayFont, "LAS DOLLARS", new Vector2(VirtualWidth / 2f - titleMeas.X / 2, popupY + ButtonCornerInset), new Color(255, 220, 90), HyperDriveFlashDuration);
+            Vector2 titleMeas = _displayFont.MeasureString("LAS DOLLARS") * 0.7f;
+            DrawShadowedString(_displayFont, "LAS DOLLARS", new Vector2(VirtualWidth / 2f - titleMeas.X / 2, popupY + 16), new Color(255, 220, 90), 0.7f);
             string[] lines = {
                 "Earn LAS dollars by answering questions",
                 "correctly in Space.",
@@ -186,8 +186,8 @@ public partial class Game1
         }
         else
         {
-            Vector2 titleMeas = _displayFont.MeasureString("EXPERIENCE POINTS (XP)") * JumpEffectTotalDuration;
-            DrawShadowedString(_displayFont, "EXPERIENCE POINTS (XP)", new Vector2(VirtualWidth / 2f - titleMeas.X / 2, popupY + ButtonCornerInset), new Color(120, 200, 255), JumpEffectTotalDuration);
+            Vector2 titleMeas = _displayFont.MeasureString("EXPERIENCE POINTS (XP)") * 0.6f;
+            DrawShadowedString(_displayFont, "EXPERIENCE POINTS (XP)", new Vector2(VirtualWidth / 2f - titleMeas.X / 2, popupY + 16), new Color(120, 200, 255), 0.6f);
             string[] lines = {
                 "Earn XP by answering questions correctly",
                 "in Space.",
@@ -244,8 +244,8 @@ public partial class Game1
         _downloadFinanceButton = new UiButton { Bounds = new Rectangle(bx, by + 180, bw, bh), Label = "LAS Finance Game" };
         DrawButton(_downloadFinanceButton);
 
-        Vector2 dismissMeas = _font.MeasureString("Tap outside to cancel") * HyperDriveFlashDuration;
-        DrawShadowedString(_font, "Tap outside to cancel", new Vector2(VirtualWidth / 2f - dismissMeas.X / 2, popupY + popupH - PanelSafeLeft), new Color(110, 125, 160), HyperDriveFlashDuration);
+        Vector2 dismissMeas = _font.MeasureString("Tap outside to cancel") * 0.7f;
+        DrawShadowedString(_font, "Tap outside to cancel", new Vector2(VirtualWidth / 2f - dismissMeas.X / 2, popupY + popupH - 26), new Color(110, 125, 160), 0.7f);
     }
 
     // ===============================================================================
@@ -262,8 +262,8 @@ public partial class Game1
         NineSlice.Draw(_spriteBatch, _panelLandscape, popupRect, PanelLandscapeCornerInset, Color.White);
 
         string title = _lockedBoardNeedsSubscription ? "SUBSCRIPTION REQUIRED" : "SYSTEM LOCKED";
-        Vector2 titleMeas = _displayFont.MeasureString(title) * HyperDriveFlashDuration;
-        DrawShadowedString(_displayFont, title, new Vector2(VirtualWidth / 2f - titleMeas.X / 2, popupY + ButtonCornerInset), new Color(180, 150, 255), HyperDriveFlashDuration);
+        Vector2 titleMeas = _displayFont.MeasureString(title) * 0.7f;
+        DrawShadowedString(_displayFont, title, new Vector2(VirtualWidth / 2f - titleMeas.X / 2, popupY + 16), new Color(180, 150, 255), 0.7f);
 
         // The subscription and progression messages share one layout; only the text and the bottom
         // element differ.
@@ -311,7 +311,7 @@ public partial class Game1
         float hintW = MeasureLabelWidth(_font, "Tap A Ship To Select It", 2f);
         DrawLabel(_font, "Tap A Ship To Select It", new Vector2(VirtualWidth / 2f - hintW / 2, 84), new Color(180, 195, 235), 2f);
 
-        _shipSelectBackButton = new UiButton { Bounds = new Rectangle(30, PanelSafeLeft, 130, 42), Label = "Back" };
+        _shipSelectBackButton = new UiButton { Bounds = new Rectangle(30, 26, 130, 42), Label = "Back" };
         DrawButton(_shipSelectBackButton);
         _settingsButton = new UiButton { Bounds = new Rectangle(VirtualWidth - 68, 22, 48, 48), Label = "" };
         DrawButton(_settingsButton);
@@ -366,7 +366,7 @@ public partial class Game1
                 string priceStr = $"{spec.Price}";
                 Rectangle priceRect = new Rectangle(panel.Center.X - 34, panel.Bottom - 24, 68, 20);
                 DrawRoundedPanel(priceRect, new Color(20, 18, 40), new Color(255, 200, 60), 4, 1);
-                _spriteBatch.Draw(_lasCoinIcon, new Rectangle(priceRect.X + 4, priceRect.Y + 2, ButtonCornerInset, ButtonCornerInset), Color.White);
+                _spriteBatch.Draw(_lasCoinIcon, new Rectangle(priceRect.X + 4, priceRect.Y + 2, 16, 16), Color.White);
                 float w = _font.MeasureString(priceStr).X;
                 DrawShadowedString(_font, priceStr, new Vector2(priceRect.X + 24, priceRect.Y + 3),
                     new Color(255, 220, 100), 0.85f);
@@ -417,7 +417,7 @@ public partial class Game1
 
         Vector2 headerMeas = _font.MeasureString("SETTINGS");
         _spriteBatch.DrawString(_font, "SETTINGS",
-            new Vector2(popupX + popupW / 2f - headerMeas.X / 2, popupY + ButtonCornerInset), AccentCyan);
+            new Vector2(popupX + popupW / 2f - headerMeas.X / 2, popupY + 16), AccentCyan);
 
         int rowY = popupY + 58;
         // MUSIC row
@@ -536,8 +536,8 @@ public partial class Game1
         // Vertical fractions use a fixed 720 while horizontal ones use VirtualWidth, and results
         // truncate toward zero. For example, 0.5 height gives 360.
         return new Rectangle(
-            (int)(xFrac * VirtualWidth), (int)(yFrac * 720f),
-            (int)(wFrac * VirtualWidth), (int)(hFrac * 720f));
+            (int)(xFrac * VirtualWidth), (int)(yFrac * VirtualHeight),
+            (int)(wFrac * VirtualWidth), (int)(hFrac * VirtualHeight));
     }
 
     // Helper: shrink a rect by px on every side, keeping at least 1px of size.

@@ -41,7 +41,7 @@ namespace WelneLia.Core
             // Soft pulsing halo behind the portal
             FillCircle(center, box / 2f * 1.06f, new Color(160, 120, 255, (int)(28 + 22 * pulse)));
 
-            DrawDesignSprite(tile.SpriteTexture!, tile.SpriteSourceRect, center, box, _elapsedSeconds * HyperDriveFlashDuration);
+            DrawDesignSprite(tile.SpriteTexture!, tile.SpriteSourceRect, center, box, _elapsedSeconds * 0.7f);
         }
         /// <summary>
         /// Falls back to index 0 when the active player is not in the list, so callers always get a
@@ -100,7 +100,7 @@ namespace WelneLia.Core
             {
                 // Fades the overlay in over the first three seconds of the intro timer counting
                 // down, capped at 0.85. With 1.5 seconds left the alpha is 0.5 x 0.85 = 0.425.
-                freezeOverlayAlpha = MathHelper.Clamp(1f - (_freezeIntroTimer / 3f), 0f, 1f) * 0.85f;
+                freezeOverlayAlpha = MathHelper.Clamp(1f - (_freezeIntroTimer / FreezeIntroDuration), 0f, 1f) * 0.85f;
             }
 
             var sourceFlame = _flameTextures[player.FlameIndex];
@@ -122,7 +122,7 @@ namespace WelneLia.Core
             // Branch order sets precedence, so a stranded active player shows no flame even if it
             // is also frozen or in hyper drive.
             if (stranded) { engineScale = Vector2.Zero; engineTint = Color.Transparent; }
-            else if (frozenNow) { float flicker = MathF.Max(0f, MathF.Sin(_elapsedSeconds * 11f) * 0.5f + MathF.Sin(_elapsedSeconds * 23f + 1.3f) * 0.3f); engineScale = new Vector2(baseFlameScale * HyperDriveFlashDuration, baseFlameScale * 0.3f * flicker); engineTint = Color.White * (0.5f * flicker); }
+            else if (frozenNow) { float flicker = MathF.Max(0f, MathF.Sin(_elapsedSeconds * 11f) * 0.5f + MathF.Sin(_elapsedSeconds * 23f + 1.3f) * 0.3f); engineScale = new Vector2(baseFlameScale * 0.7f, baseFlameScale * 0.3f * flicker); engineTint = Color.White * (0.5f * flicker); }
             else if (inHyperDrive)
             {
                 // t climbs from 0 to 1 as the flash timer runs down, so the flame stretches and
@@ -133,7 +133,7 @@ namespace WelneLia.Core
                 engineScale = new Vector2(baseFlameScale * widthMul, baseFlameScale * scaleMul);
                 engineTint = Color.Lerp(new Color(255, 255, 210), Color.White, t);
             }
-            else { engineScale = isMoving ? new Vector2(baseFlameScale, baseFlameScale) : new Vector2(baseFlameScale * 0.8f, baseFlameScale * 0.45f); engineTint = isMoving ? Color.White : Color.White * HyperDriveFlashDuration; }
+            else { engineScale = isMoving ? new Vector2(baseFlameScale, baseFlameScale) : new Vector2(baseFlameScale * 0.8f, baseFlameScale * 0.45f); engineTint = isMoving ? Color.White : Color.White * 0.7f; }
 
             var rotationMatrix = Matrix.CreateRotationZ(flameRotation);
             foreach (var mountNorm in mounts)
@@ -145,7 +145,7 @@ namespace WelneLia.Core
                 if (inHyperDrive)
                 {
                     float t = 1f - MathHelper.Clamp(_hyperDriveFlashTimer / HyperDriveFlashDuration, 0f, 1f);
-                    FillCircle(flameCenter, radius * HyperDriveFlashDuration * t, new Color(255, 250, 210, (int)(200f * t)));
+                    FillCircle(flameCenter, radius * 0.7f * t, new Color(255, 250, 210, (int)(200f * t)));
                 }
                 _spriteBatch.Draw(sourceFlame, flameCenter, sourceRect, engineTint, flameRotation, EngineFlameOrigin, engineScale, SpriteEffects.None, 0);
             }
@@ -157,9 +157,9 @@ namespace WelneLia.Core
             float flameRotation = player.Heading + MathHelper.PiOver2;
             // The jump plays in two phases: for the first 0.25 seconds the ship shrinks and fades
             // at the start point, then until 0.6 seconds it reappears at the target.
-            if (_jumpEffectTimer < 0.25f)
+            if (_jumpEffectTimer < JumpEffectOutDuration)
             {
-                float p = _jumpEffectTimer / 0.25f;
+                float p = _jumpEffectTimer / JumpEffectOutDuration;
                 var stretch = new Vector2(MathHelper.Lerp(1f, 0.35f, p), MathHelper.Lerp(1f, 2.6f, p));
                 var tint = Color.White * (1f - p);
                 FillCircle(_jumpFromWorld, radius * (1f + p * 2.2f), new Color(160, 220, 255, (int)(150f * (1f - p))));
@@ -169,8 +169,8 @@ namespace WelneLia.Core
             {
                 // Clamped so the second phase holds its end pose once the timer passes 0.6
                 // seconds.
-                float p = MathHelper.Clamp((_jumpEffectTimer - 0.25f) / (0.6f - 0.25f), 0f, 1f);
-                var stretch = new Vector2(MathHelper.Lerp(JumpEffectTotalDuration, 1f, p), MathHelper.Lerp(MaxOverviewZoom, 1f, p));
+                float p = MathHelper.Clamp((_jumpEffectTimer - JumpEffectOutDuration) / (JumpEffectTotalDuration - JumpEffectOutDuration), 0f, 1f);
+                var stretch = new Vector2(MathHelper.Lerp(0.6f, 1f, p), MathHelper.Lerp(1.8f, 1f, p));
                 var tint = Color.White * MathHelper.Lerp(0.2f, 1f, p);
                 FillCircle(_jumpToWorld, radius * (1f + (1f - p) * 2.2f), new Color(160, 220, 255, (int)(150f * (1f - p))));
                 DrawAvatar(_jumpToWorld, radius, player, flameRotation, stretch, tint);
@@ -354,9 +354,9 @@ namespace WelneLia.Core
 
         private void DrawDice(Vector2 center, int value)
         {
-            var box = new Rectangle((int)center.X - PanelSafeLeft, (int)center.Y - PanelSafeLeft, 52, 52);
+            var box = new Rectangle((int)center.X - 26, (int)center.Y - 26, 52, 52);
             DrawRoundedPanel(box, Color.White, new Color(200, 200, 220), 10, 2);
-            var dotColor = new Color(30, 30, PanelSafeTop);
+            var dotColor = new Color(30, 30, 50);
             // Any value outside 1 to 5, including 0 before the first roll, draws six pips.
             var dots = value switch
             {

@@ -36,7 +36,7 @@ public partial class Game1 : Game
 
         if (_subscribeFromSettings)
         {
-            _subscribeBackButton = new UiButton { Bounds = new Rectangle(30, PanelSafeLeft, 130, 42), Label = "Back" };
+            _subscribeBackButton = new UiButton { Bounds = new Rectangle(30, 26, 130, 42), Label = "Back" };
             DrawButton(_subscribeBackButton);
         }
 
@@ -99,9 +99,9 @@ public partial class Game1 : Game
         // label text.
         var intervalLabel = _familyPlanYearly ? "Billed yearly" : "Billed monthly";
         // The toggle is at least 100px wide, otherwise the label width plus 24px of padding. It is
-        // right-aligned against the panel's inner edge, inset by ButtonCornerInset.
+        // right-aligned against the panel's inner edge, inset by 16px.
         int intervalW = Math.Max(100, (int)_font.MeasureString(intervalLabel).X + 24);
-        _familyPlanIntervalButton = new UiButton { Bounds = new Rectangle(panelRect.Right - ButtonCornerInset - intervalW, 404, intervalW, 28), Label = intervalLabel };
+        _familyPlanIntervalButton = new UiButton { Bounds = new Rectangle(panelRect.Right - 16 - intervalW, 404, intervalW, 28), Label = intervalLabel };
         DrawButton(_familyPlanIntervalButton);
 
         _familyPlanMinusButton = new UiButton { Bounds = new Rectangle(panelRect.X + 30, 440, 40, 40), Label = "-" };
@@ -195,12 +195,11 @@ public partial class Game1 : Game
             DrawShadowedString(_font, _redeemCodeStatus, new Vector2(VirtualWidth / 2f - statusSize.X / 2f, panelY + 122), new Color(255, 180, 80), 0.75f);
         }
 
-        // The buttons sit at panelY + 220 - PanelSafeTop. 220 equals panelH, so the row is placed
-        // relative to the panel's bottom edge, pulled up by the safe inset.
-        _redeemCodeSubmitButton = new UiButton { Bounds = new Rectangle(VirtualWidth / 2 - 130, panelY + 220 - PanelSafeTop, 120, 36), Label = _redeemCodeBusy ? "..." : "Redeem" };
+        // The buttons sit 50px above the panel's bottom edge.
+        _redeemCodeSubmitButton = new UiButton { Bounds = new Rectangle(VirtualWidth / 2 - 130, panelY + panelH - 50, 120, 36), Label = _redeemCodeBusy ? "..." : "Redeem" };
         DrawButton(_redeemCodeSubmitButton);
 
-        _redeemCodeCancelButton = new UiButton { Bounds = new Rectangle(VirtualWidth / 2 + 10, panelY + 220 - PanelSafeTop, 120, 36), Label = "Cancel" };
+        _redeemCodeCancelButton = new UiButton { Bounds = new Rectangle(VirtualWidth / 2 + 10, panelY + panelH - 50, 120, 36), Label = "Cancel" };
         DrawButton(_redeemCodeCancelButton);
     }
 
@@ -342,7 +341,7 @@ public partial class Game1 : Game
             return;
         }
 
-        _modeSelectBackButton = new UiButton { Bounds = new Rectangle(30, PanelSafeLeft, 130, 42), Label = "Back" };
+        _modeSelectBackButton = new UiButton { Bounds = new Rectangle(30, 26, 130, 42), Label = "Back" };
         DrawButton(_modeSelectBackButton);
 
         // The board's thumbnail, found by its catalogue slot.
@@ -384,7 +383,7 @@ public partial class Game1 : Game
 
     void DrawMultiplayerMenuScreen()
     {
-        _mpBackButton = new UiButton { Bounds = new Rectangle(30, PanelSafeLeft, 130, 42), Label = "Back" };
+        _mpBackButton = new UiButton { Bounds = new Rectangle(30, 26, 130, 42), Label = "Back" };
         DrawButton(_mpBackButton);
 
         var titleSize = _displayFont!.MeasureString("Multiplayer") * 0.85f;

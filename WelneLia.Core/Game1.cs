@@ -347,7 +347,7 @@ public partial class Game1 : Game
     private const float DefaultOverviewZoom = 0.5f;
     private const float MinOverviewZoom = 0.05f;
     private const float MaxOverviewZoom = 1.8f;
-    private float _overviewZoom = 0.5f;
+    private float _overviewZoom = DefaultOverviewZoom;
     private Vector2 _overviewPanOffset = Vector2.Zero;
 
     private bool _isPanning;

@@ -246,7 +246,7 @@ public static class BoardDesignLoader
         }
 
         // Always include sun center so the sun is visible even for single-tile boards.
-        Expand(0, 0, 130);
+        Expand(0, 0, BoardLayout.SunRadius);
 
         foreach (var obj in objects)
         {
