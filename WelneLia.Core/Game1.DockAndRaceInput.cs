@@ -208,7 +208,7 @@ namespace WelneLia.Core
                 {
                     // This is the shortfall against the current balance at draw time, so it
                     // updates if credits change while the flash is showing.
-                    int needed = flame.Price - ProgressManager.MilaTo;
+                    int needed = flame.Price - ProgressManager.LasCredits;
                     string needText = $"Need {needed} more";
                     float needTextW = _font.MeasureString(needText).X * 0.7f;
                     // Full opacity until the last 0.3 s, then it fades linearly. At flashT 0.15

@@ -37,7 +37,7 @@ public partial class Game1 : Game
             new TutorialStep(
                 TutorialStepId.PickSystem,
                 GameStage.BoardSelect,
-                () => _boardSelectButtons.Count > 0 ? BoundsOf(_boardSelectButtons[0].Item1) : null,
+                () => _boardSelectButtons.Count > 0 ? BoundsOf(_boardSelectButtons[0].Btn) : null,
                 () => "Every system is a space race! Tap the Kestrel System for your first race."),
 
             // Single Player Mode
@@ -66,14 +66,14 @@ public partial class Game1 : Game
                         return null;
                     // The highlight box has to follow whichever camera Draw is currently using, or
                     // it would point at the wrong spot on screen.
-                    var origin = _viewMode == ViewMode.Cinematic
+                    var camera = _viewMode == ViewMode.Cinematic
                         ? BuildCinematicCamera()
                         : BuildOverviewCamera();
                     // The last tile is the finish. The 110×110 box is centred on its screen
                     // position, without _screenTransform, matching the camera-only space used
                     // here.
-                    Vector2 runner = Vector2.Transform(_layout.TileCenter(_board.Tiles.Count - 1), origin);
-                    return new Rectangle((int)runner.X - 55, (int)runner.Y - 55, 110, 110);
+                    Vector2 finish = Vector2.Transform(_layout.TileCenter(_board.Tiles.Count - 1), camera);
+                    return new Rectangle((int)finish.X - 55, (int)finish.Y - 55, 110, 110);
                 },
                 () => "This is the race track! Fly from Start to the Finish Line portal to win. Tap to continue.",
                 TapAnywhere: true),
@@ -126,7 +126,7 @@ public partial class Game1 : Game
                     && _turns.LastAnswerWasHuman
                     && _turns.LastAnswerWasCorrect,
                 TapAnywhere: false,
-                false),
+                AdvanceOnTap: false),
 
             // Dollars earned - highlight coin slot
             new TutorialStep(

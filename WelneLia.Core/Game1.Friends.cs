@@ -90,9 +90,9 @@ public partial class Game1
 
             string slotLbl = $"Player {slotIdx + 1}";
             if (slotIdx == session?.MySlot) slotLbl += " (You)";
-            float slotW2 = _font.MeasureString(slotLbl).X * 0.75f;
+            float slotLabelW = _font.MeasureString(slotLbl).X * 0.75f;
             _spriteBatch.DrawString(_font, slotLbl,
-                new Vector2(rect.Center.X - slotW2 / 2f, rect.Center.Y + 14), new Color(110, 125, 160),
+                new Vector2(rect.Center.X - slotLabelW / 2f, rect.Center.Y + 14), new Color(110, 125, 160),
                 0, Vector2.Zero, 0.75f, SpriteEffects.None, 0f);
         }
 
@@ -291,11 +291,11 @@ public partial class Game1
             }
         }
 
-        int checked2 = _invitePickerList.Count(t => t.Selected);
+        int selectedCount = _invitePickerList.Count(t => t.Selected);
         _invitePickerConfirm = new UiButton
         {
             Bounds = new Rectangle(VirtualWidth / 2 - 150, 620, 300, 50),
-            Label  = checked2 > 0 ? $"Send {checked2} Invite(s)" : "Send Invites"
+            Label  = selectedCount > 0 ? $"Send {selectedCount} Invite(s)" : "Send Invites"
         };
         DrawButton(_invitePickerConfirm);
     }

@@ -96,7 +96,7 @@ public partial class Game1
             return;
         }
         var ranked = GetRankedPlayers();
-        var xpSlot = FrameSlot(0.0377f, 0.0064f, 0.2934f, 0.0871f);
+        var titleSlot = FrameSlot(0.0377f, 0.0064f, 0.2934f, 0.0871f);
 
         // Shrink the rows (and, below 24px rows, the text) so the panel never exceeds 220px.
         int rowHeight = 30;
@@ -129,7 +129,7 @@ public partial class Game1
         // The width fits the longest scaled name but stays between 180px and 375px; longer names
         // are truncated per row.
         float textColumnW = Math.Clamp(nameColumnPad + maxNameWidth + 14f + textColumnTrailingPad, 180f, 375f);
-        var rect = new Rectangle(xpSlot.X + 24, xpSlot.Bottom + 10, (int)textColumnW, panelH);
+        var rect = new Rectangle(titleSlot.X + 24, titleSlot.Bottom + 10, (int)textColumnW, panelH);
         NineSlice.Draw(_spriteBatch, _panelLandscape, rect, PanelLandscapeCornerInset,
             new Color(15, 18, 32, 220));
 

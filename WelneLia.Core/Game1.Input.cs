@@ -687,7 +687,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
 
         if (_stage == GameStage.MultiplayerLobby)
         {
-            var (status, names, joinCode) = await WelneLia.Core.Multiplayer.MultiplayerManager.PollLobbyAsync();
+            var (status, names, _) = await WelneLia.Core.Multiplayer.MultiplayerManager.PollLobbyAsync();
             var lobbySession = Multiplayer.MultiplayerManager.ActiveSession;
             if (lobbySession != null)
                 lobbySession.PlayerNames = names;

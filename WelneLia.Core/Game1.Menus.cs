@@ -47,7 +47,7 @@ public partial class Game1 : Game
 
         var accepted = _invitePickerList
             .Select((entry, index) => (entry, index))
-            .Where(x => x.entry.Item1.Status == "accepted")
+            .Where(x => x.entry.Friend.Status == "accepted")
             .ToList();
 
         int rowX = VirtualWidth / 2 - 260;
@@ -64,10 +64,10 @@ public partial class Game1 : Game
                 var (entry, index) = accepted[row];
                 // Counts selections across the whole list, not just the accepted rows shown.
                 // Un-ticking is always allowed, so the player can never get stuck above the cap.
-                int selectedCount = _invitePickerList.Count(t => t.Item2);
+                int selectedCount = _invitePickerList.Count(t => t.Selected);
                 // The host takes one seat, so at most max-1 friends can be picked.
-                if (entry.Item2 || selectedCount < _inviteMaxPlayers - 1)
-                    _invitePickerList[index] = (entry.Item1, !entry.Item2);
+                if (entry.Selected || selectedCount < _inviteMaxPlayers - 1)
+                    _invitePickerList[index] = (entry.Friend, !entry.Selected);
                 return true;
             }
         }
@@ -76,8 +76,8 @@ public partial class Game1 : Game
         {
             AudioManager.PlaySfx(Sfx.ButtonClick);
             var toInvite = _invitePickerList
-                .Where(t => t.Item2)
-                .Select(t => t.Item1)
+                .Where(t => t.Selected)
+                .Select(t => t.Friend)
                 .ToList();
             if (toInvite.Count == 0)
                 return true;

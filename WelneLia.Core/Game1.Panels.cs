@@ -6,8 +6,7 @@ using WelneLia.Core.Auth;
 using WelneLia.Core.Audio;
 using WelneLia.Core.Gameplay;
 using WelneLia.Core.Rendering;
-using MmManager = WelneLia.Core.Multiplayer.MultiplayerManager;
-using MmSession = WelneLia.Core.Multiplayer.MultiplayerSession;
+using WelneLia.Core.Multiplayer;
 
 namespace WelneLia.Core;
 
@@ -37,7 +36,7 @@ public partial class Game1
         int popW = Math.Max(gridW, 460) + 48;
 
         string current = "your opponent";
-        MmSession? session = MmManager.ActiveSession;
+        MultiplayerSession? session = MultiplayerManager.ActiveSession;
         // The active slot is bounds-checked against the name array, and blank names fall back to
         // the generic wording, so a partly filled session still reads naturally.
         if (session != null && session.CurrentActiveSlot < session.PlayerNames.Length &&
@@ -378,7 +377,7 @@ public partial class Game1
                     // Only drawn for locked ships, so the shortfall is computed live from the
                     // current balance each frame. If credits rise above the price while the flash
                     // still runs, the number shown can be zero or negative.
-                    int shortfall = spec.Price - ProgressManager.MilaTo;
+                    int shortfall = spec.Price - ProgressManager.LasCredits;
                     string msg = $"Need {shortfall} more";
                     float mW = _font.MeasureString(msg).X * 0.75f;
                     // Alpha stays at 1 until the timer drops below 0.3 s, then falls linearly. For

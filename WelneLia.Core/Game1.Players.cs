@@ -266,7 +266,7 @@ namespace WelneLia.Core
 
             var coinSlot = FrameSlot(0.1796f, 0.8629f, 0.1192f, 0.1371f);
             _coinSlotRect = coinSlot; _creditsHitbox = coinSlot;
-            string creditsText = ProgressManager.MilaTo.ToString();
+            string creditsText = ProgressManager.LasCredits.ToString();
             var creditsSize = _displayFont.MeasureString(creditsText) * 0.85f;
             float creditsX = coinSlot.X + 8;
             float coinIconY = coinSlot.Y + (coinSlot.Height - 48) / 2f;
@@ -292,7 +292,7 @@ namespace WelneLia.Core
             _rollButton = new UiButton { Bounds = InsetRect(rollSlot, 24), Label = "ROLL" };
             if (rollEnabled) DrawButton(_rollButton);
             else if (_turns.State == TurnState.AwaitingRoll && (_turns.ActivePlayer.IsAi || (_isMultiplayer && _mpWaitingForOpponent)))
-            { string busyText = _isMultiplayer && _mpWaitingForOpponent ? GetOpponentName() + " is rolling..." : _turns.ActivePlayer.Name + " is rolling..."; var busyTextSizeForText = _font.MeasureString(busyText); _spriteBatch.DrawString(_font, busyText, new Vector2(rollSlot.Center.X - busyTextSizeForText.X / 2f, rollSlot.Center.Y - busyTextSizeForText.Y / 2f), Color.LightGray); }
+            { string busyText = _isMultiplayer && _mpWaitingForOpponent ? GetOpponentName() + " is rolling..." : _turns.ActivePlayer.Name + " is rolling..."; var busyTextSize = _font.MeasureString(busyText); _spriteBatch.DrawString(_font, busyText, new Vector2(rollSlot.Center.X - busyTextSize.X / 2f, rollSlot.Center.Y - busyTextSize.Y / 2f), Color.LightGray); }
 
             if (_isMultiplayer && MultiplayerManager.ActiveSession != null)
             {

@@ -32,8 +32,7 @@ public partial class Game1
         // Clear to transparent, because the target is later blended over the scene at low opacity.
         GraphicsDevice.Clear(Color.Transparent);
 
-        var origin16 = new Vector2(32, 32);
-        var dotScale32 = new Vector2(32, 32);
+        var dotOrigin = new Vector2(32, 32);
 
         // Deferred order makes every glow dot come out below every base disc, which gives the
         // layered road edge.
@@ -44,7 +43,7 @@ public partial class Game1
         for (int i = 0; i < _trackPolyline.Count; i++)
         {
             _spriteBatch.Draw(_circle, _trackPolyline[i],
-                null, glowColor, 0f, dotScale32, glowScale,
+                null, glowColor, 0f, dotOrigin, glowScale,
                 SpriteEffects.None, 0f);
         }
 
@@ -53,7 +52,7 @@ public partial class Game1
         for (int i = 0; i < _trackPolyline.Count; i++)
         {
             _spriteBatch.Draw(_disc, _trackPolyline[i],
-                null, baseColor, 0f, origin16, baseScale,
+                null, baseColor, 0f, dotOrigin, baseScale,
                 SpriteEffects.None, 0f);
         }
 
@@ -80,7 +79,7 @@ public partial class Game1
             return;
         }
 
-        var origin16 = new Vector2(32, 32);
+        var dotOrigin = new Vector2(32, 32);
         float streakT = _elapsedSeconds;
 
         // The cached target is already in screen pixels, so it is drawn at identity; drawing it
@@ -127,30 +126,30 @@ public partial class Game1
             float wavePhase = 0.5f + 0.5f * MathF.Sin(localT * MathF.Tau);
             var waveColor = streakColor * (0.55f + 0.45f * wavePhase);
 
-            _spriteBatch.Draw(_disc, pos + normal, null, waveColor, 0f, origin16, streakScale, SpriteEffects.None, 0f);
-            _spriteBatch.Draw(_disc, pos - normal, null, waveColor, 0f, origin16, streakScale, SpriteEffects.None, 0f);
+            _spriteBatch.Draw(_disc, pos + normal, null, waveColor, 0f, dotOrigin, streakScale, SpriteEffects.None, 0f);
+            _spriteBatch.Draw(_disc, pos - normal, null, waveColor, 0f, dotOrigin, streakScale, SpriteEffects.None, 0f);
         }
 
         // One arrow pair every 200px, moving at 100px/s, so the pattern repeats every 2 seconds.
-        float travelePeriod = 200f;
+        float travelPeriod = 200f;
         float travelSpeed = 100f;
-        float traveleOffset = (streakT * travelSpeed) % travelePeriod;
+        float travelOffset = (streakT * travelSpeed) % travelPeriod;
         var arrowOrigin = new Vector2(0.0f, 1.5f);
         var arrowColor = new Color(120, 210, 255);
 
         // ">" triangle rendered as two 14x3 rectangle strokes at ±45°
-        for (float loopS = traveleOffset; loopS < totalLength; loopS += travelePeriod)
+        for (float loopS = travelOffset; loopS < totalLength; loopS += travelPeriod)
         {
             for (int j = 0; j < 2; j++)
             {
                 // The second chevron trails 22px behind and is dimmer, which gives a motion echo.
-                float draws = loopS - j * 22f;
-                if (draws < 0f || draws > totalLength)
+                float chevronS = loopS - j * 22f;
+                if (chevronS < 0f || chevronS > totalLength)
                 {
                     continue;
                 }
-                var pos = TrackPositionAtLength(draws);
-                var tangent = TrackTangentAtLength(draws);
+                var pos = TrackPositionAtLength(chevronS);
+                var tangent = TrackTangentAtLength(chevronS);
                 float angle = MathF.Atan2(tangent.Y, tangent.X);
  
                 var drawColor = arrowColor * (j == 0 ? 0.9f : 0.5f);
@@ -187,7 +186,7 @@ public partial class Game1
         {
             var p1 = _layout.TileCenter(i);
             var p2 = _layout.TileCenter(i + 1);
-            float atSegDist = (p2 - p1).Length();
+            float segLength = (p2 - p1).Length();
 
             // Mirroring the neighbour across the endpoint supplies the missing control point at
             // each end of the track.
@@ -195,12 +194,12 @@ public partial class Game1
             var p3 = i < n - 2 ? _layout.TileCenter(i + 2) : 2f * p2 - p1;
 
             // Clamp control points so they don't stray too far from their anchor (p1 / p2)
-            float maxCtrlDist = atSegDist;
+            float maxCtrlDist = segLength;
             var q0 = ClampControlPoint(p0, p1, maxCtrlDist);
             var q3 = ClampControlPoint(p3, p2, maxCtrlDist);
 
             // About one sample every 2px, at least 4 per segment
-            int samplesPerSegment = Math.Max(4, (int)MathF.Ceiling(atSegDist / 2f));
+            int samplesPerSegment = Math.Max(4, (int)MathF.Ceiling(segLength / 2f));
             for (int s = 0; s < samplesPerSegment; s++)
             {
                 // t stays below 1, so each segment leaves out its end tile; the next segment's
@@ -209,7 +208,7 @@ public partial class Game1
                 var spline = BoardLayout.CatmullRom(q0, p1, p2, q3, t);
                 var lerp = Vector2.Lerp(p1, p2, t);
                 // Use the straight line where the spline drifts more than a segment length away from it
-                bool gated = (spline - lerp).LengthSquared() > atSegDist * atSegDist;
+                bool gated = (spline - lerp).LengthSquared() > segLength * segLength;
                 if (!gated)
                 {
                     _trackPolyline.Add(spline);
@@ -326,10 +325,9 @@ public partial class Game1
         {
             return ctrl;
         }
-        var dir = delta;
         // Scales the offset to exactly 1.5 times maxDist, e.g. maxDist 40 and distance 100 give a
         // point 60 from the anchor.
-        return anchor + dir * (maxDist * 1.5f / dist);
+        return anchor + delta * (maxDist * 1.5f / dist);
     }
 
     // Interpolate a position on the smoothed track between two adjacent tiles.
@@ -467,20 +465,20 @@ public partial class Game1
         float cx = panel.X + 40;
         float cy = panel.Center.Y;
 
-        // Art is looked up by name plus pose, such as "_think"; a missing key leaves artTarget
+        // Art is looked up by name plus pose, such as "_think"; a missing key leaves portrait
         // null, which selects the fallback.
         string key = player.Name + "_" + AiExpressionKey();
-        _aiAvatarTextures.TryGetValue(key, out var artTarget);
-        if (artTarget is not null)
+        _aiAvatarTextures.TryGetValue(key, out var portrait);
+        if (portrait is not null)
         {
             // Scaled to 350px tall, keeping the aspect ratio.
-            float scale = 350f / artTarget.Height;
-            float width = artTarget.Width * scale;
-            var origin = new Vector2(artTarget.Width / 2f, artTarget.Height / 2f);
+            float scale = 350f / portrait.Height;
+            float width = portrait.Width * scale;
+            var origin = new Vector2(portrait.Width / 2f, portrait.Height / 2f);
             // The origin is the texture centre, so the art is centred on a point one half-width to
             // the left of cx.
             var dest = new Vector2(cx - width / 2f, cy);
-            _spriteBatch.Draw(artTarget, dest, null, Color.White, 0f, origin, scale, SpriteEffects.None, 0f);
+            _spriteBatch.Draw(portrait, dest, null, Color.White, 0f, origin, scale, SpriteEffects.None, 0f);
             return;
         }
 
@@ -571,7 +569,7 @@ public partial class Game1
             float angle = decoration.BasePhase + decoration.AngularSpeed * _elapsedSeconds;
             var pos = decoration.OrbitCenter + decoration.OrbitRadius *
                       new Vector2(MathF.Cos(angle), MathF.Sin(angle));
-            float rust = MathHelper.ToRadians(decoration.RotationDegrees);
+            float rotation = MathHelper.ToRadians(decoration.RotationDegrees);
             if (decoration.WobbleAmplitude > 0f)
             {
                 float offset = MathF.Sin(_elapsedSeconds * 2.2f + decoration.WobblePhase)
@@ -579,10 +577,10 @@ public partial class Game1
                 var perp = new Vector2(-MathF.Sin(angle), MathF.Cos(angle));
                 pos += perp * offset;
                 // Only wobbling decorations also spin, six times as fast as they orbit.
-                rust += _elapsedSeconds * decoration.AngularSpeed * 6f;
+                rotation += _elapsedSeconds * decoration.AngularSpeed * 6f;
             }
             float boxSize = DesignerBoxSize(TileType.Question) * decoration.Scale;
-            DrawDesignSprite(decoration.Texture, decoration.SourceRect, pos, boxSize, rust);
+            DrawDesignSprite(decoration.Texture, decoration.SourceRect, pos, boxSize, rotation);
         }
     }
 

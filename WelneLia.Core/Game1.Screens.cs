@@ -301,7 +301,7 @@ public partial class Game1 : Game
     // `y`, recording each figure's hit box as it goes.
     void DrawCreditsXpStrip(int y)
     {
-        var creditsText = ProgressManager.MilaTo.ToString();
+        var creditsText = ProgressManager.LasCredits.ToString();
         var xpText = $"XP: {ProgressManager.TotalXp}";
         float creditsWidth = _font!.MeasureString(creditsText).X;
         float xpWidth = _font.MeasureString(xpText).X;

@@ -539,7 +539,7 @@ public partial class Game1 : Game
         }
 
         string[] names = { "Nexa", "Ezi", "Clara", "Leo" };
-        var colors2 = new[]
+        var aiColors = new[]
         {
             new Color(160, 170, 190),
             new Color(180, 100, 220),
@@ -547,7 +547,7 @@ public partial class Game1 : Game
             new Color(220, 140, 80),
         };
 
-        var players2 = new List<Player>
+        var racers = new List<Player>
         {
             new Player
             {
@@ -560,21 +560,21 @@ public partial class Game1 : Game
                 FlameIndex = _selectedFlameIndex,
             },
         };
-        // The clamp keeps count within the four entries of names and colors2. Without it, five or
+        // The clamp keeps count within the four entries of names and aiColors. Without it, five or
         // more opponents would index past the end of those arrays.
         int count = Math.Clamp(opponentCount, 1, 4);
         for (int i = 0; i < count; i++)
         {
-            players2.Add(new Player
+            racers.Add(new Player
             {
                 Name = names[i],
                 IsAi = true,
-                Color = colors2[i],
+                Color = aiColors[i],
                 ShipIndex = Random.Shared.Next(ShipCatalog.Ships.Count),
                 FlameIndex = Random.Shared.Next(FlameCatalog.Flames.Count),
             });
         }
 
-        _turns = new TurnManager(_board, players2);
+        _turns = new TurnManager(_board, racers);
     }
 }

@@ -23,7 +23,7 @@ namespace WelneLia.Core
 
         public static Action<string, string> PushTokenReceived { get; set; }
 
-        public static (string Token, string Language)? LastPushToken { get; set; }
+        public static (string Token, string Platform)? LastPushToken { get; set; }
 
         public static string Platform { get; set; }
 

@@ -7,7 +7,7 @@ namespace WelneLia.Core.Board;
 public record BoardSpec(string Id, string Title, string Subtitle, int[] TableNumbers,
     bool IsAvailable = true, bool UseFullBoardBackground = false)
 {
-    public List<(int PowerBase, int Exponent)> BuildFacts() => TableNumbers.Length == 2
+    public List<(int FactorA, int FactorB)> BuildFacts() => TableNumbers.Length == 2
         ? FactPairs.BuildUniqueFacts(TableNumbers[0], TableNumbers[1])
         : FactPairs.BuildMixedFacts();
 }

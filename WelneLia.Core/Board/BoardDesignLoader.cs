@@ -198,16 +198,16 @@ public static class BoardDesignLoader
             float orbitRadius = offset.Length();
             float orbitPhase  = MathF.Atan2(offset.Y, offset.X);
             // Hash reduced to 0..0.999 in steps of 0.001; e.g. hash 123456 gives 456/1000 = 0.456.
-            float ih = (StableHash(obj.Uid) % 1000) / 1000f;
+            float hashFraction = (StableHash(obj.Uid) % 1000) / 1000f;
             float orbitDir    = OrbitDirection(orbitCenter);
             // Moons turn at 0.3–0.7 and belt members at 0.015–0.045, both signed by
-            // OrbitDirection; e.g. ih 0.5 gives a moon speed of ±0.5.
+            // OrbitDirection; e.g. hashFraction 0.5 gives a moon speed of ±0.5.
             float orbitSpeed  = isMoon
-                ? orbitDir * (0.3f + ih * 0.4f)
-                : orbitDir * (0.015f + ih * 0.03f);
+                ? orbitDir * (0.3f + hashFraction * 0.4f)
+                : orbitDir * (0.015f + hashFraction * 0.03f);
             // Moons never bob; belt members bob between 1.5 and 4.0.
-            float bobAmplitude = isMoon ? 0f : 1.5f + ih * 2.5f;
-            float bobPhase     = ih * MathF.PI * 2f;
+            float bobAmplitude = isMoon ? 0f : 1.5f + hashFraction * 2.5f;
+            float bobPhase     = hashFraction * MathF.PI * 2f;
             decorations.Add(new SceneDecoration(tex,  rect,  (float)obj.Scale, (float)obj.Rotation,
                                                 isMoon, orbitCenter, orbitRadius, orbitPhase, orbitSpeed,
                                                 bobAmplitude, bobPhase));
@@ -258,14 +258,14 @@ public static class BoardDesignLoader
 
         // Ensure the background always extends well beyond the planet bounding box.
         const double minMarginX = 6000, minMarginY = 2200;
-        double b3w  = maxX - minX;
-        double b3h  = maxY - minY;
+        double spanX = maxX - minX;
+        double spanY = maxY - minY;
         // Margin is 7.5% of the span but at least 6000 horizontally and 2200 vertically; e.g. a
         // 100000-wide span gets 7500 on each side.
-        double b3mx = Math.Max(b3w * 0.075, minMarginX);
-        double b3my = Math.Max(b3h * 0.075, minMarginY);
-        minX -= b3mx; maxX += b3mx;
-        minY -= b3my; maxY += b3my;
+        double marginX = Math.Max(spanX * 0.075, minMarginX);
+        double marginY = Math.Max(spanY * 0.075, minMarginY);
+        minX -= marginX; maxX += marginX;
+        minY -= marginY; maxY += marginY;
 
         return new Rectangle(
             (int)minX, (int)minY,
@@ -327,10 +327,10 @@ public static class BoardDesignLoader
             orbitCenter = center;
             orbitRadius = off.Length();
             orbitPhase  = MathF.Atan2(off.Y, off.X);
-            float mh = (StableHash(obj.Uid) % 1000) / 1000f;
+            float hashFraction = (StableHash(obj.Uid) % 1000) / 1000f;
             // Uses the same speed range and direction rule as decorative moons, so moon tiles and
             // decorative moons around one planet turn the same way.
-            orbitSpeed  = OrbitDirection(center) * (0.3f + mh * 0.4f);
+            orbitSpeed  = OrbitDirection(center) * (0.3f + hashFraction * 0.4f);
         }
         return new TileDefinition
         {
@@ -383,14 +383,14 @@ public static class BoardDesignLoader
             spriteRect  = rect;
             spriteScale = (float)obj.Scale;
         }
-        factByUid.TryGetValue(obj.Uid, out var jumpFact);
+        factByUid.TryGetValue(obj.Uid, out var fact);
         return new TileDefinition
         {
             Index        = index,
             Type         = type,
             Label        = label,
-            FactorA      = jumpFact.a,
-            FactorB      = jumpFact.b,
+            FactorA      = fact.a,
+            FactorB      = fact.b,
             JumpDistance = jumpDistance,
             SpriteTexture = spriteTex,
             SpriteSourceRect = spriteRect,

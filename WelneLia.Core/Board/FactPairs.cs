@@ -5,10 +5,10 @@ namespace WelneLia.Core.Board;
 /// </summary>
 internal static class FactPairs
 {
-    public static List<(int PowerBase, int Exponent)> BuildUniqueFacts(int tableA, int tableB)
+    public static List<(int FactorA, int FactorB)> BuildUniqueFacts(int tableA, int tableB)
     {
-        var unique = new HashSet<(int previous, int current)>();
-        var flat = new List<(int PowerBase, int Exponent)>();
+        var unique = new HashSet<(int FactorA, int FactorB)>();
+        var flat = new List<(int FactorA, int FactorB)>();
 
         foreach (var number in new[] { tableA, tableB })
         {
@@ -31,16 +31,16 @@ internal static class FactPairs
     /// Fixed seeds give the same mixed set on every call: the twelve facts of 12, then at most one
     /// fact from each of tables 2 to 11.
     /// </summary>
-    public static List<(int PowerBase, int Exponent)> BuildMixedFacts()
+    public static List<(int FactorA, int FactorB)> BuildMixedFacts()
     {
-        var flat = new List<(int PowerBase, int Exponent)>();
+        var flat = new List<(int FactorA, int FactorB)>();
         for (var number = 1; number <= 12; number++)
             flat.Add((Math.Min(number, 12), Math.Max(number, 12)));
 
         var tables = Enumerable.Range(2, 10).ToList();
         Shuffle(tables, new Random(602));
 
-        var unique = new HashSet<(int previous, int current)>(flat);
+        var unique = new HashSet<(int FactorA, int FactorB)>(flat);
         var rng = new Random(602);
 
         foreach (var table in tables)

@@ -20,7 +20,7 @@ public static class ProgressManager
         "progress.json"
     );
 
-    public static int MilaTo { get; private set; }
+    public static int LasCredits { get; private set; }
     public static int TotalXp { get; private set; }
     public static string PlayerName { get; private set; } = "";
     public static string SelectedShipId { get; private set; } = "shuttle001";
@@ -46,7 +46,7 @@ public static class ProgressManager
     public static void EarnFromCorrectAnswer(int factorA, int factorB)
     {
         // Credits equal the sum of the factors, not the product: 7 × 8 earns 15.
-        MilaTo += factorA + factorB;
+        LasCredits += factorA + factorB;
         TotalXp += 2;
         Save();
         // The returned task is not awaited, so a failure here never reaches the caller.
@@ -58,7 +58,7 @@ public static class ProgressManager
         // boardIndex is zero-based; on the third board (index 2) mult is 3, giving 60 credits and
         // 150 XP.
         int mult = boardIndex + 1;
-        MilaTo += mult * 20;
+        LasCredits += mult * 20;
         TotalXp += mult * 50;
         Save();
         CloudAwardXpDelegate?.Invoke(mult * 50, "math_game_win");
@@ -68,8 +68,8 @@ public static class ProgressManager
     {
         // A price equal to the balance is allowed and leaves zero; buying an id already owned
         // still charges.
-        if (MilaTo < price) return false;
-        MilaTo -= price;
+        if (LasCredits < price) return false;
+        LasCredits -= price;
         _unlockedShips.Add(id);
         Save();
         return true;
@@ -77,8 +77,8 @@ public static class ProgressManager
 
     public static bool TryPurchaseFlame(string id, int price)
     {
-        if (MilaTo < price) return false;
-        MilaTo -= price;
+        if (LasCredits < price) return false;
+        LasCredits -= price;
         _unlockedFlames.Add(id);
         Save();
         return true;
@@ -132,7 +132,7 @@ public static class ProgressManager
 
     public static void AddCredits(int amount)
     {
-        MilaTo += amount;
+        LasCredits += amount;
         Save();
     }
 
@@ -154,7 +154,7 @@ public static class ProgressManager
             var json = File.ReadAllText(SavePath);
             var data = JsonSerializer.Deserialize<ProgressData>(json);
             if (data is null) return;
-            MilaTo = data.MilaTo;
+            LasCredits = data.MilaTo;
             TotalXp = data.TotalXp;
             PlayerName = data.PlayerName ?? "";
             SelectedShipId = data.SelectedShipId ?? "shuttle001";
@@ -203,7 +203,7 @@ public static class ProgressManager
             Directory.CreateDirectory(Path.GetDirectoryName(SavePath)!);
             var data = new ProgressData
             {
-                MilaTo = MilaTo,
+                MilaTo = LasCredits,
                 TotalXp = TotalXp,
                 PlayerName = PlayerName,
                 SelectedShipId = SelectedShipId,
@@ -227,7 +227,7 @@ public static class ProgressManager
     /// </summary>
     public static ProgressSnapshot ToSnapshot() => new()
     {
-        LasCredits = MilaTo,
+        LasCredits = LasCredits,
         TotalXp = TotalXp,
         PlayerName = PlayerName,
         SelectedShipId = SelectedShipId,
@@ -243,7 +243,7 @@ public static class ProgressManager
     /// </summary>
     public static void ApplySnapshot(ProgressSnapshot snap)
     {
-        MilaTo = snap.LasCredits;
+        LasCredits = snap.LasCredits;
         TotalXp = snap.TotalXp;
         PlayerName = snap.PlayerName;
         SelectedShipId = snap.SelectedShipId;
@@ -267,7 +267,7 @@ public static class ProgressManager
         _unlockedBoards.UnionWith(snap.UnlockedBoards);
         // Takes the larger balance of each, so credits spent on one side can come back after the
         // merge.
-        MilaTo = Math.Max(MilaTo, snap.LasCredits);
+        LasCredits = Math.Max(LasCredits, snap.LasCredits);
         TotalXp = Math.Max(TotalXp, snap.TotalXp);
         AllUnlockedOverride = AllUnlockedOverride || snap.AllUnlockedOverride;
         if (string.IsNullOrEmpty(PlayerName)) PlayerName = snap.PlayerName;
@@ -275,6 +275,7 @@ public static class ProgressManager
 
     private sealed class ProgressData
     {
+        /// <summary>The credits balance, under the key existing save files use.</summary>
         public int MilaTo { get; set; }
         public int TotalXp { get; set; }
         public string? PlayerName { get; set; }

@@ -460,11 +460,11 @@ public static class MultiplayerManager
 				}
 			}
 
-			var played = new string[2];
+			var names = new string[2];
 			// Indexing by result.Slot and 1 − result.Slot only works for slot 0 or 1; any other
 			// slot from the match function throws and is reported as an Error result.
-			played[result.Slot]     = GetLocalPlayerName();
-			played[1 - result.Slot] = partnerName;
+			names[result.Slot]     = GetLocalPlayerName();
+			names[1 - result.Slot] = partnerName;
 
 			var ships  = new string[2];
 			ships[result.Slot]      = ProgressManager.SelectedShipId;
@@ -481,7 +481,7 @@ public static class MultiplayerManager
 				BoardId        = boardId,
 				Mode           = "matchmaking",
 				MySlot         = result.Slot,
-				PlayerNames    = played,
+				PlayerNames    = names,
 				PlayerShipIds  = ships,
 				PlayerFlameIds = flames,
 				PlayerStates   = DefaultStates(2)

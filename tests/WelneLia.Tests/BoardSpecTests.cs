@@ -12,8 +12,8 @@ public class BoardSpecTests
 
         Assert.Equal(22, facts.Count);
         Assert.Equal(facts.Count, facts.Distinct().Count());
-        Assert.All(facts, f => Assert.True(f.PowerBase <= f.Exponent));
-        Assert.All(facts, f => Assert.True(f.PowerBase is 2 or 5 || f.Exponent is 2 or 5));
+        Assert.All(facts, f => Assert.True(f.FactorA <= f.FactorB));
+        Assert.All(facts, f => Assert.True(f.FactorA is 2 or 5 || f.FactorB is 2 or 5));
         Assert.Contains((2, 2), facts);
         Assert.DoesNotContain((5, 5), facts);
     }
@@ -25,7 +25,7 @@ public class BoardSpecTests
 
         Assert.Equal(Enumerable.Range(1, 12).Select(n => (n, 12)), facts.Take(12));
         Assert.Equal(facts.Count, facts.Distinct().Count());
-        Assert.All(facts.Skip(12), f => Assert.InRange(f.Exponent, 2, 11));
+        Assert.All(facts.Skip(12), f => Assert.InRange(f.FactorB, 2, 11));
         Assert.Equal(facts, BoardCatalog.Boards[5].BuildFacts());
     }
 }

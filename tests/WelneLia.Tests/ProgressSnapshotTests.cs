@@ -12,7 +12,7 @@ public class ProgressSnapshotTests
     {
         var cloud = JsonSerializer.Deserialize<ProgressSnapshot>("""{"las_credits": 57, "player_name": "Ann"}""");
         ProgressManager.ApplySnapshot(cloud);
-        Assert.Equal(57, ProgressManager.MilaTo);
+        Assert.Equal(57, ProgressManager.LasCredits);
 
         var json = JsonSerializer.Serialize(ProgressManager.ToSnapshot());
         Assert.Contains("\"las_credits\":57", json);
