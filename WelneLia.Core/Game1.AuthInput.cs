@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using WelneLia.Core;
 using WelneLia.Core.Rendering;
 using WelneLia.Core.Gameplay;
 using WelneLia.Core.Auth;

@@ -54,7 +54,7 @@ namespace WelneLia.Core
                     // around the ship centre. Flames are drawn before the hull so the hull covers
                     // their roots.
                     Vector2 mountWorld = shipCenter + Vector2.Transform(mount * 80f, tiltTransform);
-                    _spriteBatch.Draw(flame, mountWorld, new Rectangle?(frame), flameTint, 0f, EngineFlameOrigin, flameStretch, SpriteEffects.None, 0f);
+                    _spriteBatch.Draw(flame, mountWorld, frame, flameTint, 0f, EngineFlameOrigin, flameStretch, SpriteEffects.None, 0f);
                 }
 
                 // This fits the longest side into 160 px while keeping the aspect ratio. A 320×200
@@ -178,7 +178,7 @@ namespace WelneLia.Core
             // The preview is centred in the area above the name band. With a 128 px card that area
             // is 82 px, so the top margin is (82 − 72) / 2 = 5.
             Rectangle previewDest = new Rectangle(previewX, card.Y + ((availableH - previewBox) / 2), previewBox, previewBox);
-            _spriteBatch.Draw(tex, previewDest, new Rectangle?(frame),
+            _spriteBatch.Draw(tex, previewDest, frame,
                 unlocked ? Color.White : new Color(60, 65, 80));
             string[] words = flame.DisplayName.Split(' ');
             // The first word (the series name) is dropped because the row label already shows it.
@@ -200,7 +200,6 @@ namespace WelneLia.Core
                 Rectangle pricePill = new Rectangle(card.Center.X - 28, card.Bottom - 24, 56, 18);
                 DrawRoundedPanel(pricePill, new Color(20, 18, 40), new Color(255, 200, 60), 3, 1);
                 _spriteBatch.Draw(_lasCoinIcon, new Rectangle(pricePill.X + 3, pricePill.Y + 1, 14, 14), Color.White);
-                Vector2 priceSize = _font.MeasureString(priceLabel);
                 DrawShadowedString(_font, priceLabel,
                     new Vector2(pricePill.X + 20, pricePill.Y + 1), new Color(255, 220, 100), 0.8f);
                 // Show "Need X more" in red when buy fails due to insufficient credits

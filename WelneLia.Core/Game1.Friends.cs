@@ -165,7 +165,7 @@ public partial class Game1
                 ? new Color(220, 100, 80)
                 : new Color(100, 220, 140);
             _spriteBatch.DrawString(_font, _friendsStatusText,
-                new Vector2(VirtualWidth / 2f - sw / 2f * 0.85f / 0.85f, 180f), sc,
+                new Vector2(VirtualWidth / 2f - sw / 2f, 180f), sc,
                 0, Vector2.Zero, 0.85f, SpriteEffects.None, 0f);
         }
 
@@ -182,7 +182,7 @@ public partial class Game1
         {
             string empty = "No friends yet. Add someone using their code!";
             float ew = _font.MeasureString(empty).X * 0.8f;
-            _spriteBatch.DrawString(_font, empty, new Vector2(VirtualWidth / 2f - ew / 2f * 0.8f / 0.8f, 240f),
+            _spriteBatch.DrawString(_font, empty, new Vector2(VirtualWidth / 2f - ew / 2f, 240f),
                 new Color(110, 125, 160), 0, Vector2.Zero, 0.8f, SpriteEffects.None, 0f);
             return;
         }
@@ -232,7 +232,7 @@ public partial class Game1
 
         string boardName = _pendingBoardSpec?.Title ?? "Unknown Board";
         float bnW = _font.MeasureString(boardName).X * 0.85f;
-        _spriteBatch.DrawString(_font, boardName, new Vector2(VirtualWidth / 2f - bnW / 2f * 0.85f / 0.85f, 92f),
+        _spriteBatch.DrawString(_font, boardName, new Vector2(VirtualWidth / 2f - bnW / 2f, 92f),
             new Color(160, 180, 220), 0, Vector2.Zero, 0.85f, SpriteEffects.None, 0f);
 
         // Max-players stepper
@@ -249,7 +249,7 @@ public partial class Game1
 
         string hintStr = $"Select up to {_inviteMaxPlayers - 1} friend(s) to invite";
         float hintW = _font.MeasureString(hintStr).X * 0.75f;
-        _spriteBatch.DrawString(_font, hintStr, new Vector2(VirtualWidth / 2f - hintW / 2f * 0.75f / 0.75f, 172f),
+        _spriteBatch.DrawString(_font, hintStr, new Vector2(VirtualWidth / 2f - hintW / 2f, 172f),
             new Color(130, 145, 180), 0, Vector2.Zero, 0.75f, SpriteEffects.None, 0f);
 
         var accepted = _invitePickerList.Where(t => t.Friend.Status == "accepted").ToList();
@@ -265,7 +265,7 @@ public partial class Game1
         {
             string empty = "No accepted friends yet. Add friends from the Friends screen.";
             float ew = _font.MeasureString(empty).X * 0.8f;
-            _spriteBatch.DrawString(_font, empty, new Vector2(VirtualWidth / 2f - ew / 2f * 0.8f / 0.8f, 220f),
+            _spriteBatch.DrawString(_font, empty, new Vector2(VirtualWidth / 2f - ew / 2f, 220f),
                 new Color(120, 135, 165), 0, Vector2.Zero, 0.8f, SpriteEffects.None, 0f);
         }
         else
@@ -319,7 +319,7 @@ public partial class Game1
         string detail = $"Board: {_pendingInvite.BoardId}   Players: {_pendingInvite.MaxPlayers}";
         float detailW = _font.MeasureString(detail).X * 0.8f;
         _spriteBatch.DrawString(_font, detail,
-            new Vector2(panelX + 240 - detailW / 2f * 0.8f / 0.8f, panelY + 54),
+            new Vector2(panelX + 240 - detailW / 2f, panelY + 54),
             new Color(140, 160, 200), 0, Vector2.Zero, 0.8f, SpriteEffects.None, 0f);
 
         int btnY         = panelY + 220 - 46 - 22;

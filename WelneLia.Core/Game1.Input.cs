@@ -4,7 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using WelneLia.Core.Audio;
 using WelneLia.Core.Auth;
+using WelneLia.Core.Board;
 using WelneLia.Core.Gameplay;
+using WelneLia.Core.Multiplayer;
 using WelneLia.Core.Rendering;
 using WelneLia.Core.Tutorial;
 using Microsoft.Xna.Framework;
@@ -15,7 +17,7 @@ using Microsoft.Xna.Framework.Input.Touch;
 
 namespace WelneLia.Core;
 
-public partial class Game1 : Microsoft.Xna.Framework.Game
+public partial class Game1 : Game
 {
     private void UpdateScreenTransform()
     {
@@ -104,7 +106,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
                 return;
             }
 
-            Tutorial.TapVerdict tutorialVerdict = Tutorial.TapVerdict.PassThrough;
+            TapVerdict tutorialVerdict = TapVerdict.PassThrough;
 
             if (_tutorial.IsActive)
             {
@@ -141,7 +143,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             }
 
             // Swallow = modal gate closed, ignore the tap entirely.
-            bool handled = tutorialVerdict == Tutorial.TapVerdict.Swallow;
+            bool handled = tutorialVerdict == TapVerdict.Swallow;
 
             if (!handled)
             {
@@ -170,7 +172,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
                 handled = stageHandled;
             }
 
-            bool tutorialAdvanceRequested = tutorialVerdict == Tutorial.TapVerdict.PassThroughAndAdvance;
+            bool tutorialAdvanceRequested = tutorialVerdict == TapVerdict.PassThroughAndAdvance;
 
             if (tutorialAdvanceRequested)
             {
@@ -397,7 +399,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
                 AudioManager.PlaySfx(Sfx.ButtonClick);
                 // The stored index points into BoardCatalog.Boards, so the button list must be
                 // built from the same catalog order.
-                _pendingBoardSpec = Board.BoardCatalog.Boards[index];
+                _pendingBoardSpec = BoardCatalog.Boards[index];
                 _stage = GameStage.ModeSelect;
                 return true;
             }
@@ -478,7 +480,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
                     string joinCode = _multiplayerJoinInput;
                     Task.Run(async () =>
                     {
-                        var (ok, err) = await WelneLia.Core.Multiplayer.MultiplayerManager.JoinSessionAsync(joinCode);
+                        var (ok, err) = await MultiplayerManager.JoinSessionAsync(joinCode);
                         if (ok)
                         {
                             _multiplayerStatusText = "";
@@ -506,7 +508,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             _multiplayerStatusText = "Creating game...";
             Task.Run(async () =>
             {
-                var (ok, _, err) = await WelneLia.Core.Multiplayer.MultiplayerManager.CreateSessionAsync(
+                var (ok, _, err) = await MultiplayerManager.CreateSessionAsync(
                     _pendingBoardSpec.Id, 2, "room_code");
                 if (ok)
                 {
@@ -551,12 +553,12 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             _friendsStatusText = "";
             // The list is emptied at once so the picker opens blank while friends load. Only
             // accepted friends go into it, all unselected.
-            _invitePickerList = new List<(WelneLia.Core.Multiplayer.FriendEntry, bool)>();
+            _invitePickerList = new List<(FriendEntry, bool)>();
             _inviteMaxPlayers = 2;
             Task.Run(async () =>
             {
-                var entries = await WelneLia.Core.Multiplayer.FriendsManager.GetFriendsAsync();
-                _friendsList = new List<WelneLia.Core.Multiplayer.FriendEntry>(entries);
+                var entries = await FriendsManager.GetFriendsAsync();
+                _friendsList = new List<FriendEntry>(entries);
                 _invitePickerList = _friendsList
                     .Where(f => f.Status == "accepted")
                     .Select(f => (f, false))
@@ -577,7 +579,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             AudioManager.PlaySfx(Sfx.ButtonClick);
             // The abandon request runs without being awaited. Local state returns to mode select
             // straight away, whatever the result.
-            _ = Task.Run(WelneLia.Core.Multiplayer.MultiplayerManager.AbandonSessionAsync);
+            _ = Task.Run(MultiplayerManager.AbandonSessionAsync);
             _isMultiplayer = false;
             _stage = GameStage.ModeSelect;
             return true;
@@ -587,7 +589,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             AudioManager.PlaySfx(Sfx.ButtonClick);
             _ = Task.Run(async () =>
             {
-                if (await WelneLia.Core.Multiplayer.MultiplayerManager.StartGameAsync())
+                if (await MultiplayerManager.StartGameAsync())
                     _pendingMultiplayerLaunch = true;
             });
             return true;
@@ -600,10 +602,10 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
         if (_mpSearchCancelButton?.Contains(virtualPoint) == true)
         {
             AudioManager.PlaySfx(Sfx.ButtonClick);
-            _ = Task.Run(WelneLia.Core.Multiplayer.MultiplayerManager.CancelMatchmakingAsync);
+            _ = Task.Run(MultiplayerManager.CancelMatchmakingAsync);
             // The session is cleared right away and does not wait for the cancel request to
             // finish.
-            Multiplayer.MultiplayerManager.ClearSession();
+            MultiplayerManager.ClearSession();
             _isMultiplayer = false;
             _stage = GameStage.ModeSelect;
             return true;
@@ -613,10 +615,10 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
 
     private void LaunchMultiplayerGame()
     {
-        var session = Multiplayer.MultiplayerManager.ActiveSession;
+        var session = MultiplayerManager.ActiveSession;
         if (session == null) return;
 
-        var spec = Board.BoardCatalog.Boards
+        var spec = BoardCatalog.Boards
             .FirstOrDefault(b => b.Id == session.BoardId);
         if (spec == null) return;
 
@@ -646,7 +648,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
     private void CommitMultiplayerGameOverIfIWon()
     {
         if (!_isMultiplayer) return;
-        var session = Multiplayer.MultiplayerManager.ActiveSession;
+        var session = MultiplayerManager.ActiveSession;
         if (session == null) return;
         if (_turns.Winner == null) return;
         // Only the winner's client commits the final state, which avoids both sides writing game
@@ -656,7 +658,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
 
         // The player states are copied into a new array before the background task starts, so
         // later local changes do not reach the commit.
-        var states = _turns.Players.Select(p => new Multiplayer.MultiplayerPlayerState
+        var states = _turns.Players.Select(p => new MultiplayerPlayerState
         {
             TileIndex       = p.TileIndex,
             Fuel            = p.Fuel,
@@ -667,8 +669,8 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
         int slot = session.MySlot;
         _ = Task.Run(async () =>
         {
-            if (!await Multiplayer.MultiplayerManager.CommitTurnAsync(states, slot, true))
-                await Multiplayer.MultiplayerManager.CommitTurnAsync(states, slot, true); // one retry
+            if (!await MultiplayerManager.CommitTurnAsync(states, slot, true))
+                await MultiplayerManager.CommitTurnAsync(states, slot, true); // one retry
         });
     }
 
@@ -677,18 +679,18 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
         if (_stage == GameStage.MultiplayerSearching)
         {
             if (_pendingBoardSpec == null) return;
-            var (result, _) = await WelneLia.Core.Multiplayer.MultiplayerManager
+            var (result, _) = await MultiplayerManager
                 .PollMatchmakingAsync(_pendingBoardSpec.Id);
 
-            if (result == WelneLia.Core.Multiplayer.MatchmakingResult.Matched)
+            if (result == MatchmakingResult.Matched)
                 _pendingMultiplayerLaunch = true;
             return;
         }
 
         if (_stage == GameStage.MultiplayerLobby)
         {
-            var (status, names, _) = await WelneLia.Core.Multiplayer.MultiplayerManager.PollLobbyAsync();
-            var lobbySession = Multiplayer.MultiplayerManager.ActiveSession;
+            var (status, names, _) = await MultiplayerManager.PollLobbyAsync();
+            var lobbySession = MultiplayerManager.ActiveSession;
             if (lobbySession != null)
                 lobbySession.PlayerNames = names;
             if (status == "in_progress")
@@ -698,12 +700,12 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
 
         if (_stage == GameStage.Playing && _isMultiplayer)
         {
-            var poll = await WelneLia.Core.Multiplayer.MultiplayerManager.PollSessionAsync();
+            var poll = await MultiplayerManager.PollSessionAsync();
             if (!poll.Changed) return;
 
             if (poll.Status == "abandoned")
             {
-                Multiplayer.MultiplayerManager.ClearSession();
+                MultiplayerManager.ClearSession();
                 _isMultiplayer = false;
                 SetMpWaiting(false);
                 return;
@@ -740,13 +742,13 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             }
 
             // Advance session slot tracker.
-            if (WelneLia.Core.Multiplayer.MultiplayerManager.ActiveSession != null)
-                WelneLia.Core.Multiplayer.MultiplayerManager.ActiveSession.CurrentActiveSlot = poll.ActiveSlot;
+            if (MultiplayerManager.ActiveSession != null)
+                MultiplayerManager.ActiveSession.CurrentActiveSlot = poll.ActiveSlot;
 
             if (_turns != null && _turns.State == TurnState.AwaitingRoll)
             {
                 // If the remote state now shows it's our turn, unblock.
-                if (Multiplayer.MultiplayerManager.ActiveSession is { } s
+                if (MultiplayerManager.ActiveSession is { } s
                     && poll.ActiveSlot == s.MySlot
                     && _mpWaitingForOpponent)
                 {
@@ -759,7 +761,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             // Flip the waiting-for-opponent flag (and with it, the auto-open
             // state of the modal) whenever the session's active slot changes.
             // Always sync to the canonical session state.
-            var sess = Multiplayer.MultiplayerManager.ActiveSession;
+            var sess = MultiplayerManager.ActiveSession;
             SetMpWaiting(sess != null && !sess.IsMyTurn);
         }
     }
@@ -795,7 +797,7 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
             // field, but the field is deactivated anyway.
             if (int.TryParse(_cheatCreditsInput, out int amt) && amt > 0)
             {
-                Gameplay.ProgressManager.AddCredits(amt);
+                ProgressManager.AddCredits(amt);
                 _cheatCreditsInput = "";
             }
         }
@@ -803,8 +805,8 @@ public partial class Game1 : Microsoft.Xna.Framework.Game
         {
             if (int.TryParse(_cheatXpInput, out int amt) && amt > 0)
             {
-                Gameplay.ProgressManager.AddXp(amt);
-                _ = Auth.SupabaseAuth.AwardXpAsync(amt, "cheat");
+                ProgressManager.AddXp(amt);
+                _ = SupabaseAuth.AwardXpAsync(amt, "cheat");
                 _cheatXpInput = "";
             }
         }

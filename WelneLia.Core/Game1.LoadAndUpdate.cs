@@ -390,7 +390,7 @@ public partial class Game1 : Game
         {
             _pendingPushSessionId = null;
             _ = Task.Run(async () => {
-                var (success, error) = await Multiplayer.MultiplayerManager.JoinByInviteAsync(pushSid);
+                var (success, error) = await MultiplayerManager.JoinByInviteAsync(pushSid);
                 if (success)
                     _pendingMultiplayerLaunch = true;
                 else

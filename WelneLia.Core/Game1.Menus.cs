@@ -11,8 +11,6 @@ using WelneLia.Core.Tutorial;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-using Vector2 = Microsoft.Xna.Framework.Vector2;
-
 namespace WelneLia.Core;
 
 public partial class Game1 : Game
@@ -421,7 +419,7 @@ public partial class Game1 : Game
         // The target is only highlighted while the player is on the stage the step belongs to. On
         // any other stage the overlay still draws the guide and caption, but with no ring.
         Rectangle? target =
-            _stage != step.Stage ? (Rectangle?)null : step.Target();
+            _stage != step.Stage ? null : step.Target();
 
         if (target.HasValue)
         {
@@ -465,7 +463,7 @@ public partial class Game1 : Game
                          (centreBottom ? 56 : 0);
         // The panel is at least 150 px tall so the 150 px character always fits. A shorter caption
         // box is centred vertically inside it by boxY below.
-        int panelH = System.Math.Max(textHeight, 150);
+        int panelH = Math.Max(textHeight, 150);
         // The box goes to the half of the screen away from the target: top when the target sits in
         // the lower half (centre Y at or past 360), otherwise bottom. The Offer step is centred on
         // 360 instead.

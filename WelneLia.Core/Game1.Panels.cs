@@ -366,7 +366,6 @@ public partial class Game1
                 Rectangle priceRect = new Rectangle(panel.Center.X - 34, panel.Bottom - 24, 68, 20);
                 DrawRoundedPanel(priceRect, new Color(20, 18, 40), new Color(255, 200, 60), 4, 1);
                 _spriteBatch.Draw(_lasCoinIcon, new Rectangle(priceRect.X + 4, priceRect.Y + 2, 16, 16), Color.White);
-                float w = _font.MeasureString(priceStr).X;
                 DrawShadowedString(_font, priceStr, new Vector2(priceRect.X + 24, priceRect.Y + 3),
                     new Color(255, 220, 100), 0.85f);
                 // Insufficient-credits flash — "Need N more" floats above

@@ -396,7 +396,7 @@ namespace WelneLia.Core
             else _spriteBatch.DrawString(_font, _turns.ActivePlayer.Name + " is reacting...", new Vector2(box.X + 24, box.Bottom - 40), Color.LightGray);
         }
 
-        private static List<string> WrapText(Microsoft.Xna.Framework.Graphics.SpriteFont font, string text, float maxWidth)
+        private static List<string> WrapText(SpriteFont font, string text, float maxWidth)
         {
             var lines = new List<string>();
             // Splits only on spaces, so a single word wider than maxWidth still gets its own

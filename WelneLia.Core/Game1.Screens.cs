@@ -46,7 +46,7 @@ public partial class Game1 : Game
 
         if (hasPlatinum)
         {
-            var msg = @"You have Platinum access - Math Game is included free!";
+            var msg = "You have Platinum access - Math Game is included free!";
             var msgSize = _font!.MeasureString(msg) * 0.9f;
             DrawShadowedString(_font, msg, new Vector2(VirtualWidth / 2f - msgSize.X / 2f, 148f), new Color(255, 220, 90), 0.9f);
         }
@@ -424,9 +424,8 @@ public partial class Game1 : Game
 
             var friendsSubtitle = "Send invites to your friends list";
             var friendsSubWidth = _font!.MeasureString(friendsSubtitle).X * 0.8f;
-            // Multiplying by 0.8f and then dividing by 0.8f leaves the value as it was, so the
-            // offset is the half-width of the 0.8-scaled text.
-            _spriteBatch!.DrawString(_font!, friendsSubtitle, new Vector2(VirtualWidth / 2f - friendsSubWidth / 2f * 0.8f / 0.8f, 440), new Color(140, 155, 185), 0f, Vector2.Zero, 0.8f, SpriteEffects.None, 0f);
+            // The offset is the half-width of the 0.8-scaled text.
+            _spriteBatch!.DrawString(_font!, friendsSubtitle, new Vector2(VirtualWidth / 2f - friendsSubWidth / 2f, 440), new Color(140, 155, 185), 0f, Vector2.Zero, 0.8f, SpriteEffects.None, 0f);
 
             // Card subtitles (two lines each), captioned centred under their card.
             var cardSubtitles = new[] { "Share a code\nwith a friend", "Enter a friend's\nroom code", "Match with a\nrandom player" };
@@ -441,7 +440,7 @@ public partial class Game1 : Game
                     // Each caption line is centred on its card's X and starts 10px below the card,
                     // with 22px between lines. The text is drawn at 0.8 scale, matching the width
                     // measurement.
-                    _spriteBatch.DrawString(_font!, lines[line], new Vector2(card.Bounds.Center.X - lineWidth / 2f, card.Bounds.Bottom + 10 + line * 22) * 0.8f / 0.8f, new Color(140, 155, 185), 0f, Vector2.Zero, 0.8f, SpriteEffects.None, 0f);
+                    _spriteBatch.DrawString(_font!, lines[line], new Vector2(card.Bounds.Center.X - lineWidth / 2f, card.Bounds.Bottom + 10 + line * 22), new Color(140, 155, 185), 0f, Vector2.Zero, 0.8f, SpriteEffects.None, 0f);
                 }
             }
 

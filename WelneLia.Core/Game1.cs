@@ -434,7 +434,7 @@ public partial class Game1 : Game
         {
             base.Initialize();
         }
-        catch (System.MissingMethodException)
+        catch (MissingMethodException)
         {
             // This fallback loads content without the rest of base initialisation, so nothing here
             // should depend on other work that base.Initialize does.
@@ -489,7 +489,7 @@ public partial class Game1 : Game
         ClampOverviewToBackground();
         // The current wheel value is taken as the baseline, so scrolling done before this game
         // does not register as a zoom on its first frame.
-        _previousScrollValue = Microsoft.Xna.Framework.Input.Mouse.GetState().ScrollWheelValue;
+        _previousScrollValue = Mouse.GetState().ScrollWheelValue;
 
         // A multiplayer game uses the session's slots and returns early. The opponentCount
         // argument is ignored on this path.

@@ -9,7 +9,7 @@ static class Program
     static void Main(string[] args)
     {
         PlatformBridge.Platform = "windows";
-        using var game = new WelneLia.Core.Game1();
+        using var game = new Game1();
         game.Window.TextInput += (_, e) => PlatformBridge.CharacterInput?.Invoke(e.Character);
 
         CoreWebView2Controller? webViewController = null;

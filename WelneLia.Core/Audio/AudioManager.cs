@@ -101,7 +101,7 @@ public static class AudioManager
         _engineLoop.Volume = Math.Min(SfxVolume * 1.1f, 1f);
         // Playing again while already playing would restart the loop, so it only starts when
         // stopped or paused.
-        if (_engineLoop.State != Microsoft.Xna.Framework.Audio.SoundState.Playing)
+        if (_engineLoop.State != SoundState.Playing)
             _engineLoop.Play();
     }
 

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using WelneLia.Core.Auth;
-using WelneLia.Core.Multiplayer;
 
 namespace WelneLia.Core.Multiplayer;
 
@@ -78,7 +77,7 @@ public static class FriendsManager
         {
             var json = JsonSerializer.Serialize(new { user_id = SupabaseAuth.UserId, friend_id = friendId, status = "pending" });
             using var req = BuildAuthRequest(HttpMethod.Post, $"{Url}/rest/v1/friends", json,
-                new[] { (("Prefer"), "return=minimal") });
+                new[] { ("Prefer", "return=minimal") });
             using var resp = await Http.SendAsync(req);
             if (!resp.IsSuccessStatusCode)
             {
@@ -104,14 +103,14 @@ public static class FriendsManager
             // current user. The merge-duplicates preference turns that POST into an upsert, so a
             // retry does not fail on a conflict. A refused request of either kind returns false.
             using var patchReq = BuildAuthRequest(HttpMethod.Patch, $"{Url}/rest/v1/friends?id=eq.{rowId}", patchJson,
-                new[] { (("Prefer"), "return=minimal") });
+                new[] { ("Prefer", "return=minimal") });
             using var patchResp = await Http.SendAsync(patchReq);
             if (!patchResp.IsSuccessStatusCode) return false;
 
             // Insert reverse row (upsert)
             var insertJson = JsonSerializer.Serialize(new { user_id = SupabaseAuth.UserId, friend_id = friendId, status = "accepted" });
             using var insertReq = BuildAuthRequest(HttpMethod.Post, $"{Url}/rest/v1/friends", insertJson,
-                new[] { (("Prefer"), "resolution=merge-duplicates,return=minimal") });
+                new[] { ("Prefer", "resolution=merge-duplicates,return=minimal") });
             using var insertResp = await Http.SendAsync(insertReq);
             return insertResp.IsSuccessStatusCode;
         }
@@ -137,7 +136,7 @@ public static class FriendsManager
     {
         // When signed out, list methods return empty arrays and the others return false or do
         // nothing. They never throw.
-        if (!SupabaseAuth.IsAuthenticated) return System.Array.Empty<FriendEntry>();
+        if (!SupabaseAuth.IsAuthenticated) return Array.Empty<FriendEntry>();
         try
         {
             var me  = SupabaseAuth.UserId;
@@ -148,10 +147,10 @@ public static class FriendsManager
                     + "&select=id,user_id,friend_id,status,requester:profiles!friends_user_id_fkey(display_name,unique_code),target:profiles!friends_friend_id_fkey(display_name,unique_code)";
             using var req  = BuildAuthRequest(HttpMethod.Get, url);
             using var resp = await Http.SendAsync(req);
-            if (!resp.IsSuccessStatusCode) return System.Array.Empty<FriendEntry>();
+            if (!resp.IsSuccessStatusCode) return Array.Empty<FriendEntry>();
 
             var rows = JsonSerializer.Deserialize<FriendRow[]>(await resp.Content.ReadAsStringAsync(), Opts);
-            if (rows == null) return System.Array.Empty<FriendEntry>();
+            if (rows == null) return Array.Empty<FriendEntry>();
 
             var dict = new Dictionary<string, FriendEntry>();
             foreach (var row in rows)
@@ -179,7 +178,7 @@ public static class FriendsManager
             return dict.Values.OrderBy(f => f.Status == "accepted" ? 1 : (f.Incoming ? 0 : 2))
                               .ThenBy(f => f.Name).ToArray();
         }
-        catch { return System.Array.Empty<FriendEntry>(); }
+        catch { return Array.Empty<FriendEntry>(); }
     }
 
     // ---- SendInviteAsync --------------------------------------------------
@@ -200,7 +199,7 @@ public static class FriendsManager
                 status           = "pending"
             });
             using var invReq = BuildAuthRequest(HttpMethod.Post, $"{Url}/rest/v1/game_invites",
-                json, new[] { (("Prefer"), "return=minimal") });
+                json, new[] { ("Prefer", "return=minimal") });
             // A refused invite insert returns false, and no push notification is sent for it.
             using var invResp = await Http.SendAsync(invReq);
             if (!invResp.IsSuccessStatusCode) return false;
@@ -226,7 +225,7 @@ public static class FriendsManager
     // ---- GetPendingInvitesAsync -------------------------------------------
     public static async Task<GameInvite[]> GetPendingInvitesAsync()
     {
-        if (!SupabaseAuth.IsAuthenticated) return System.Array.Empty<GameInvite>();
+        if (!SupabaseAuth.IsAuthenticated) return Array.Empty<GameInvite>();
         try
         {
             // limit=1 with ascending created_at returns at most the oldest pending invite, so the
@@ -234,14 +233,14 @@ public static class FriendsManager
             var url  = $"{Url}/rest/v1/game_invites?to_user_id=eq.{SupabaseAuth.UserId}&status=eq.pending&select=id,session_id,from_player_name,board_id,max_players&order=created_at.asc&limit=1";
             using var req  = BuildAuthRequest(HttpMethod.Get, url);
             using var resp = await Http.SendAsync(req);
-            if (!resp.IsSuccessStatusCode) return System.Array.Empty<GameInvite>();
+            if (!resp.IsSuccessStatusCode) return Array.Empty<GameInvite>();
 
             var rows = JsonSerializer.Deserialize<InviteRow[]>(await resp.Content.ReadAsStringAsync(), Opts);
-            if (rows == null) return System.Array.Empty<GameInvite>();
+            if (rows == null) return Array.Empty<GameInvite>();
             return rows.Select(r => new GameInvite(r.Id ?? "", r.SessionId ?? "", r.FromPlayerName ?? "Player", r.BoardId ?? "", r.MaxPlayers))
                        .ToArray();
         }
-        catch { return System.Array.Empty<GameInvite>(); }
+        catch { return Array.Empty<GameInvite>(); }
     }
 
     // ---- RespondToInviteAsync ---------------------------------------------
@@ -253,7 +252,7 @@ public static class FriendsManager
             var json = JsonSerializer.Serialize(new { status });
             using var req = BuildAuthRequest(HttpMethod.Patch,
                 $"{Url}/rest/v1/game_invites?id=eq.{inviteId}", json,
-                new[] { (("Prefer"), "return=minimal") });
+                new[] { ("Prefer", "return=minimal") });
             await Http.SendAsync(req);
         }
         catch { }
@@ -276,7 +275,7 @@ public static class FriendsManager
             // Upsert keyed by the table's conflict target, so re-registering the same token
             // refreshes updated_at instead of failing.
             using var req = BuildAuthRequest(HttpMethod.Post, $"{Url}/rest/v1/push_tokens", json,
-                new[] { (("Prefer"), "resolution=merge-duplicates,return=minimal") });
+                new[] { ("Prefer", "resolution=merge-duplicates,return=minimal") });
             using var resp = await Http.SendAsync(req);
             PlatformBridge.Log(resp.IsSuccessStatusCode
                 ? "push_tokens upsert ok"
