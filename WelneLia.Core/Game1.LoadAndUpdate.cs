@@ -230,8 +230,8 @@ public partial class Game1 : Game
                     new Vector2(MathF.Cos(dec.BasePhase), MathF.Sin(dec.BasePhase));
                 // Decoration size is relative to the question-tile box, so Scale 1 matches a
                 // question station.
-                float dt = DesignerBoxSize(TileType.Question) * dec.Scale;
-                DrawDesignSprite(dec.Texture, dec.SourceRect, centre, dt, MathHelper.ToRadians(dec.RotationDegrees));
+                float boxSize = DesignerBoxSize(TileType.Question) * dec.Scale;
+                DrawDesignSprite(dec.Texture, dec.SourceRect, centre, boxSize, MathHelper.ToRadians(dec.RotationDegrees));
             }
 
             // Draw tile sprites (space stations).
@@ -241,8 +241,8 @@ public partial class Game1 : Game
                 // Tiles without a sprite texture are skipped and leave only the background.
                 if (td.SpriteTexture == null) continue;
                 var tc = loaded.Layout.TileCenter(ti);
-                float tdt = DesignerBoxSize(td.Type) * td.SpriteScale;
-                DrawDesignSprite(td.SpriteTexture, td.SpriteSourceRect, tc, tdt, 0f);
+                float tileBoxSize = DesignerBoxSize(td.Type) * td.SpriteScale;
+                DrawDesignSprite(td.SpriteTexture, td.SpriteSourceRect, tc, tileBoxSize, 0f);
             }
 
             _spriteBatch.End();
@@ -376,13 +376,13 @@ public partial class Game1 : Game
             }
         }
         // Register push token once auth is ready.
-        if (_pendingPushToken is { } _pt && Auth.SupabaseAuth.IsAuthenticated)
+        if (_pendingPushToken is { } pushToken && Auth.SupabaseAuth.IsAuthenticated)
         {
             // The pending token is cleared before starting the task, so it is registered only once
             // per token received.
             _pendingPushToken = null;
             PlatformBridge.Log("registering push token now that auth is ready");
-            _ = Task.Run(async () => await FriendsManager.RegisterPushTokenAsync(_pt.token, _pt.platform));
+            _ = Task.Run(async () => await FriendsManager.RegisterPushTokenAsync(pushToken.token, pushToken.platform));
         }
 
         // The push join waits until no invite popup is showing.

@@ -576,7 +576,7 @@ public static class MultiplayerManager
 			var newTurn = ActiveSession.LastSeenTurn + 1;
 			var newStatus = gameOver ? "completed" : "in_progress";
 
-			var tupleStates = states.Select(s => new
+			var stateRows = states.Select(s => new
 			{
 				tile_index        = s.TileIndex,
 				fuel              = s.Fuel,
@@ -588,7 +588,7 @@ public static class MultiplayerManager
 			{
 				current_turn      = newTurn,
 				active_player_slot = nextActiveSlot,
-				turn_state_json   = tupleStates,
+				turn_state_json   = stateRows,
 				status            = newStatus
 			});
 
